@@ -1,0 +1,8 @@
+namespace FT710Remote.Scope
+{
+    public enum PaletteShape
+    {
+        Ramp4,
+        Ramp6
+    }
+}

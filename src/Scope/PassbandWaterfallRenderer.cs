@@ -1,0 +1,29 @@
+namespace FT710Remote.Scope
+{
+    public enum WaterfallSamplingMode
+    {
+        Point,
+        RfFaithful,
+        RfSmooth2x
+    }
+
+    public enum PassbandStyle
+    {
+        Standard,
+        FrostedGlass,
+        IceGlass
+    }
+
+    public enum SpectrumPaletteKind
+    {
+        Blue, Purple, Red, Green, Orange,
+        SdrBlueGreen, Yaesu, DeepRedBlue,
+        RedBlue, BlueRed, SdrGreenBlue, Cyan,
+        /// <summary>
+        /// InstrumentBlue is pinned to 14, so no member has value 13 and TsBlack becomes 15; stored
+        /// numbers depend on this.
+        /// </summary>
+        MatrixGreen, InstrumentBlue = 14,
+        TsBlack
+    }
+}
