@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace FT710Remote.Logbook;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using FT710Remote.Audio;
 using FT710Remote.Cat;

@@ -5,9 +5,10 @@ using FT710Remote.Audio;
 using FT710Remote.Scope.Meters;
 using FT710Remote.Themes;
 using Media = System.Windows.Media;
-using Windows = System.Windows;
 
 namespace FT710Remote.Scope;
+
+using Windows = System.Windows;
 
 public sealed class AudioDisplay : Windows.FrameworkElement
 {

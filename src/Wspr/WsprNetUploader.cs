@@ -1,3 +1,5 @@
+using System.Net.Http;
+
 namespace FT710Remote.Wspr;
 
 /// <summary>

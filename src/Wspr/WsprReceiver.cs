@@ -1,3 +1,4 @@
+using System.IO;
 using FT710Remote.Audio;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
