@@ -463,7 +463,7 @@ public sealed class MockTransport : ITransport, IInstrumentedCatTransport
                         // first option of a combo, or the minimum zero-padded to Digits (Min 0
                         // with Digits 3 gives "000"). Any other kind gives an empty value.
                         var seed = MenuValues.TryGetValue(address, out var v) ? v
-                            : entry.Kind == RadioMenuKind.Combo ? entry.Options[0].Raw
+                            : entry.Kind == RadioMenuKind.Choice ? entry.Options[0].Raw
                             : entry.Kind == RadioMenuKind.Number ? entry.Min.ToString(new string('0', entry.Digits))
                             : "";
                         return $"EX{address}{seed};";
