@@ -8,5 +8,9 @@ public enum CatCommandPriority
     /// </summary>
     Low,
     Normal,
-    High
+    High,
+    /// <summary>Other programs' commands and the console's own transmit switch.</summary>
+    Medium,
+    /// <summary>The console's routine traffic, which yields to Medium.</summary>
+    Background
 }

@@ -88,7 +88,7 @@ public sealed class TuneCarrier
             {
                 _radio.SetMode("CW");
             }
-            _radio.SetControl("tx_power", watts, refresh: false);
+            _radio.SetControl("tx_power", watts, readBack: false);
             // The short pause lets the mode and power commands settle before keying.
             await Task.Delay(120, cancellationToken);
 
@@ -187,7 +187,7 @@ public sealed class TuneCarrier
                 }
             }
             catch { /* best effort */ }
-            try { _radio.SetControl("tx_power", originalPower, refresh: false); } catch { /* optional */ }
+            try { _radio.SetControl("tx_power", originalPower, readBack: false); } catch { /* optional */ }
         }
 
         // The elapsed time stays zero when the radio was never keyed, for example when the mode
