@@ -480,8 +480,8 @@ public sealed class MockTransport : ITransport, IInstrumentedCatTransport
             if (body.StartsWith(k[..2], StringComparison.Ordinal) && (body == k || body.StartsWith(k, StringComparison.Ordinal)))
             {
                 if (body == k)
-                    // BC0 one digit; CO00/CO01 and VD four digits; the rest three.
-                    return k + _state[k].ToString(new string('0', k is "BC0" ? 1 : k.StartsWith("CO") || k == "VD" ? 4 : 3)) + ";";
+                    // BC0 and VX one digit; CO00/CO01 and VD four digits; the rest three.
+                    return k + _state[k].ToString(new string('0', k is "BC0" or "VX" ? 1 : k.StartsWith("CO") || k == "VD" ? 4 : 3)) + ";";
                 if (long.TryParse(body[k.Length..], out var v)) _state[k] = v;
                 return null;
             }

@@ -1338,7 +1338,7 @@ public sealed class RadioService : IRadioSession, IExternalCatEndpoint
         Emit();
     }
 
-    public (bool, string, long) ScopeHealth
+    public (bool Running, string Status, long Frames) ScopeHealth
     {
         get
         {
