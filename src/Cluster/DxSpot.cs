@@ -127,6 +127,10 @@ public static class BandPlan
     public static string BandOf(long hz)
         => Bands.FirstOrDefault(b => hz >= b.Lo && hz <= b.Hi).Name;
 
+    /// <summary>A band's bottom and the top of its CW segment, or null for a band not in the plan.</summary>
+    public static (long Lo, long Top)? CwSegment(string name)
+        => Bands.FirstOrDefault(b => b.Name == name) is { Name: not null } band ? (band.Lo, band.Cw) : null;
+
     static readonly string[] DigitalModes =
     {
         "FT8", "FT4", "FT2", "RTTY", "PSK", "PSK31", "PSK63", "JT65", "JT9", "Q65",
