@@ -85,7 +85,7 @@ public sealed class ScopeLifecycleTests
         // The watchdog's automatic restart picks the reader up once it can start.
         reader.Plugged = true;
         NextFrame(lifecycle);
-        Assert.Equal("streaming", lifecycle.Health.Item2);
+        Assert.True(SpinWait.SpinUntil(() => lifecycle.Health.Item2 == "streaming", Wait));
     }
 
     [Fact]
