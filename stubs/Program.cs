@@ -1,0 +1,24 @@
+// Runs one stand-in server by name until Enter: dotnet run --project stubs/Stubs.csproj -- NAME [port]
+namespace FT710Remote.Stubs;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        var name = args.FirstOrDefault() ?? "";
+        var port = args.Length > 1 ? int.Parse(args[1]) : 0;
+        IDisposable? server = name switch
+        {
+            _ => null,
+        };
+        if (server is null)
+        {
+            Console.Error.WriteLine("usage: NAME [port]; unknown stand-in '" + name + "'");
+            return 2;
+        }
+        Console.WriteLine(name + " running; Enter stops it.");
+        Console.ReadLine();
+        server.Dispose();
+        return 0;
+    }
+}
