@@ -2,22 +2,6 @@ using NAudio.CoreAudioApi;
 
 namespace FT710Remote.Audio;
 
-public record AudioEndpointInfo(
-    string Id,
-    string Name,
-    bool IsUnavailable,
-    string? DeviceInstanceId = null,
-    bool IsFt710 = false,
-    string? ParentDeviceId = null,
-    string? ContainerId = null,
-    string? HardwareDeviceId = null,
-    AudioEndpointMatchKind MatchKind = AudioEndpointMatchKind.None,
-    string? MatchReason = null,
-    IReadOnlyList<string>? AncestorIds = null,
-    int MatchDepth = -1);
-
-public enum AudioEndpointMatchKind { None, DirectPnp, CorrelatedContainer, StoredId, SingleCandidate }
-
 /// <summary>
 /// Pure classification shared by device verification and its tests. Hardware
 /// identity is authoritative: only a container id already validated from the

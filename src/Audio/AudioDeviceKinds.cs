@@ -8,7 +8,14 @@ public enum AudioEndpointMatchKind
     None,
     ExactHardware,
     PersistedContainer,
-    CorrelatedContainer
+    CorrelatedContainer,
+    /// <summary>
+    /// The catalog's name for an exact hardware match: the FT-710's VID/PID in the endpoint's PnP
+    /// identity.
+    /// </summary>
+    DirectPnp = ExactHardware,
+    StoredId,
+    SingleCandidate
 }
 
 public enum Ft710AudioDetectionKind
@@ -55,7 +62,9 @@ public enum RadioEndpointStatusKind
 {
     NotSelected,
     UsbAudioActive,
-    Ft710Verified
+    Ft710Verified,
+    /// <summary>A probable match by name alone, with no device identity: never drives audio.</summary>
+    Unverified
 }
 
 public enum RemoteAudioQuality

@@ -80,7 +80,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
 
         _audio.Note($"Record RX: AudioBridge running=no; starting capture-only RX on {SelectedRadioInput?.Name ?? "(auto)"}");
-        var started = _audio.Start(sendPcMic: false);
+        var started = _audio.Start(playback: false);
         _audio.Note($"Record RX: capture start {(started ? "succeeded" : "failed")}; device={_audio.ResolvedRadioInputDeviceId ?? "none"}");
         return started;
     }
