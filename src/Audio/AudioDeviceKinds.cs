@@ -9,13 +9,13 @@ public enum AudioEndpointMatchKind
     ExactHardware,
     PersistedContainer,
     CorrelatedContainer,
+    StoredId,
+    SingleCandidate,
     /// <summary>
     /// The catalog's name for an exact hardware match: the FT-710's VID/PID in the endpoint's PnP
     /// identity.
     /// </summary>
-    DirectPnp = ExactHardware,
-    StoredId,
-    SingleCandidate
+    DirectPnp = ExactHardware
 }
 
 public enum Ft710AudioDetectionKind
