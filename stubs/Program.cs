@@ -10,6 +10,10 @@ public static class Program
         IDisposable? server = name switch
         {
             "dx-cluster" => new DxClusterServer(port),
+            "wsprnet" => new WsprNetServer(port),
+            "wspr-live" => new WsprLiveServer(port),
+            "kc2g" => new Kc2gServer(port),
+            "hamqsl" => new HamQslServer(port),
             _ => null,
         };
         if (server is null)
