@@ -47,4 +47,23 @@ public sealed class OperatorNotesTests : IDisposable
         Assert.Equal("", notes.Status);
         Assert.Equal("CQ contest", File.ReadAllText(NotesPath));
     }
+
+    [Fact]
+    public void CopyHandsTheWholeTextToTheClipboardAndSaysWhenItIsBusy()
+    {
+        var notes = new OperatorNotes(NotesPath);
+        Assert.False(notes.CopyToClipboard(_ => true));
+        Assert.Equal("Nothing to copy yet.", notes.Status);
+
+        notes.Text = "VP8 pileup 14.195 up 5";
+        string? clipboard = null;
+        Assert.True(notes.CopyToClipboard(text => { clipboard = text; return true; }));
+        Assert.Equal(("VP8 pileup 14.195 up 5", "Copied to the clipboard."), (clipboard, notes.Status));
+
+        Assert.False(notes.CopyToClipboard(_ => throw new InvalidOperationException()));
+        Assert.StartsWith("The clipboard is busy", notes.Status);
+        // The next edit clears a copy status.
+        notes.Text += ", QSX 14.200";
+        Assert.Equal("", notes.Status);
+    }
 }
