@@ -58,7 +58,7 @@ public partial class ContestLogWindow : Window
 		// Exchange and duplicate rules map straight from the combo index to the enum, so the item
 		// order in the boxes must match the enum order; -1 is clamped to 0.
 		ContestExchange exchange = (ContestExchange)Math.Max(0, ExchangeBox.SelectedIndex);
-		SentTextBox.IsEnabled = exchange != ContestExchange.None;
+		SentTextBox.IsEnabled = exchange != ContestExchange.Serial;
 		// A text-only exchange uses no serial, so the first serial and cut numbers are disabled
 		// and the serial is stored as 1.
 		StartBox.IsEnabled = CutBox.IsEnabled = exchange != ContestExchange.Text;
@@ -96,7 +96,7 @@ public partial class ContestLogWindow : Window
 		{
 			return "Type the contest's name, or pick one from the list.";
 		}
-		if (exchange != ContestExchange.None && SentTextBox.Text.Trim().Length == 0)
+		if (exchange != ContestExchange.Serial && SentTextBox.Text.Trim().Length == 0)
 		{
 			return "Enter the text you send (zone, locator, state…).";
 		}

@@ -24,14 +24,22 @@ public sealed record HamQthRecord(
 public sealed class HamQthService
 {
     private const string Endpoint = "https://www.hamqth.com/xml.php";
-    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
+    private readonly HttpClient _http;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly Func<LogbookSettings> _settings;
 
     private string? _session;          // null until login and after an expiry
     private string? _sessionUser;      // the account the session was opened for
 
-    public HamQthService(Func<LogbookSettings> settings) => _settings = settings;
+    public HamQthService(Func<LogbookSettings> settings) : this(settings, transport: null) { }
+
+    /// <summary>Tests hand in a handler that sends the requests to a stand-in.</summary>
+    internal HamQthService(Func<LogbookSettings> settings, HttpMessageHandler? transport)
+    {
+        _settings = settings;
+        _http = transport is null ? new HttpClient() : new HttpClient(transport);
+        _http.Timeout = TimeSpan.FromSeconds(10);
+    }
 
     /// <summary>Why the last lookup failed (e.g. a wrong password), or null.
     /// Drives the settings page's status line; network hiccups don't set it.</summary>

@@ -28,21 +28,29 @@ public sealed class QrzLookupService
 
     // Only successful lookups are cached; a callsign that wasn't found is asked about again.
     private static readonly TimeSpan CacheLifetime = TimeSpan.FromDays(30);
-    private static readonly string CachePath = Path.Combine(
+    internal static string CachePath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "FT710Remote", "qrz-cache.json");
 
     // HttpClient's default 100s timeout is far too long for an interactive lookup.
-    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(12) };
+    private readonly HttpClient _http;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private Dictionary<string, QrzRecord> _cache;
     private string? _sessionKey;
     private string? _sessionUser;
 
     public QrzLookupService(Func<LogbookSettings> settings)
+        : this(settings, transport: null)
+    {
+    }
+
+    /// <summary>Tests hand in a handler that sends QRZ's and HamQTH's requests to stand-ins.</summary>
+    internal QrzLookupService(Func<LogbookSettings> settings, HttpMessageHandler? transport)
     {
         _settings = settings;
-        _hamQth = new HamQthService(settings);
+        _http = transport is null ? new HttpClient() : new HttpClient(transport);
+        _http.Timeout = TimeSpan.FromSeconds(12);
+        _hamQth = new HamQthService(settings, transport);
         _cache = LoadCache();
     }
 
@@ -311,11 +319,11 @@ public sealed class QrzLookupService
             Qth: Text(c, "addr2"),
             Region: qth.Length > 0 ? qth : null,
             Country: Text(c, "country") ?? Text(c, "land"),
-            DxccId: Text(c, "dxcc"),
+            Dxcc: Text(c, "dxcc"),
             Grid: Text(c, "grid"),
             Lat: Num("lat"), Lon: Num("lon"),
-            LicenseClass: Text(c, "class"),
-            Flag: Text(c, "image"),
+            LicenceClass: Text(c, "class"),
+            ImageUrl: Text(c, "image"),
             // A session message mentioning the subscription means the record is limited.
             Partial: message?.Contains("subscription", StringComparison.OrdinalIgnoreCase) == true,
             FetchedUtc: DateTime.UtcNow);

@@ -31,5 +31,10 @@ public sealed record LogEntry(DateTime Utc, string Call, long FrequencyHz, strin
     /// <summary>
     /// Sent and AlreadyThere both show a tick; null or any other state shows nothing.
     /// </summary>
+    /// <summary>
+    /// True when the row holds its own station position: a grid, or coordinates that are not just
+    /// an estimate. Prefix estimates don't count; they are cheap to derive again.
+    /// </summary>
+    public bool HasStationDetails => Grid is { Length: > 0 } || (Lat is not null && Lon is not null && LocationApprox != true);
     public string QrzText => Qrz switch { QrzSync.Sent or QrzSync.AlreadyThere => "✓", QrzSync.Pending => "…", QrzSync.Failed => "✗", _ => "" };
 }

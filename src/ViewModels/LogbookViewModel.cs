@@ -1141,7 +1141,7 @@ public sealed class LogbookViewModel : INotifyPropertyChanged
     /// <summary>
     /// The text of a logbook file, strictly UTF-8 first and Latin-1 only as the fallback.
     /// </summary>
-    private static string ReadAdifText(string path)
+    internal static string ReadAdifText(string path)
     {
         var bytes = File.ReadAllBytes(path);
         try
@@ -1254,7 +1254,7 @@ public sealed class LogbookViewModel : INotifyPropertyChanged
         CommandManager.InvalidateRequerySuggested();
         try
         {
-            var result = await _qrz.LookupAsync(call, allowNetwork: true, cancel.Token);
+            var result = await _qrz.LookupAsync(call, useCache: true, cancel.Token);
             // A result that arrives after the target callsign changed, or after a newer lookup
             // started, is thrown away.
             if (cancel.IsCancellationRequested || TargetCall != call)
