@@ -9,6 +9,10 @@ public static class Program
         var port = args.Length > 1 ? int.Parse(args[1]) : 0;
         IDisposable? server = name switch
         {
+            "qrz-xml" => new QrzXmlServer(port),
+            "hamqth" => new HamQthServer(port),
+            "qrz-logbook" => new QrzLogbookServer(port),
+            "geocoder" => new GeocoderServer(port),
             _ => null,
         };
         if (server is null)

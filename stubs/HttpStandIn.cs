@@ -1,0 +1,70 @@
+// Shared by the HTTP stand-in servers: an HttpListener on 127.0.0.1 (a free port when 0 is
+// asked for) that hands each request to the server's own Answer.
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace FT710Remote.Stubs;
+
+public abstract class HttpStandIn : IDisposable
+{
+    private readonly HttpListener _listener = new();
+
+    protected HttpStandIn(int port)
+    {
+        Port = port != 0 ? port : FreePort();
+        _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    public int Port { get; }
+    public Uri BaseAddress => new($"http://127.0.0.1:{Port}/");
+
+    /// <summary>The status, content type and body for one request.</summary>
+    protected abstract (int Status, string ContentType, string Body) Answer(string method, Uri url, string body);
+
+    /// <summary>The fields of a query or form body; ';' and '&amp;' both separate them.</summary>
+    protected static Dictionary<string, string> Fields(string text)
+    {
+        var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in text.TrimStart('?').Split([';', '&'], StringSplitOptions.RemoveEmptyEntries))
+        {
+            int eq = pair.IndexOf('=');
+            if (eq > 0) fields[Uri.UnescapeDataString(pair[..eq].Replace('+', ' '))] = Uri.UnescapeDataString(pair[(eq + 1)..].Replace('+', ' '));
+        }
+        return fields;
+    }
+
+    protected static string DataPath(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
+            string body;
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
+            var (status, type, text) = Answer(context.Request.HttpMethod, context.Request.Url!, body);
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = type;
+            context.Response.ContentLength64 = bytes.Length;
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
+        }
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public void Dispose() => _listener.Close();
+}
