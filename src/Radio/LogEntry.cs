@@ -29,12 +29,12 @@ public sealed record LogEntry(DateTime Utc, string Call, long FrequencyHz, strin
     public string DistanceText => (DistanceMi ?? DistanceKm / 1.609344) is double v ? Approx + v.ToString("#,0", CultureInfo.InvariantCulture) + " mi" : "";
     public string BearingText => Bearing is double v ? Approx + v.ToString("0", CultureInfo.InvariantCulture) + "°" : "";
     /// <summary>
-    /// Sent and AlreadyThere both show a tick; null or any other state shows nothing.
-    /// </summary>
-    /// <summary>
     /// True when the row holds its own station position: a grid, or coordinates that are not just
     /// an estimate. Prefix estimates don't count; they are cheap to derive again.
     /// </summary>
     public bool HasStationDetails => Grid is { Length: > 0 } || (Lat is not null && Lon is not null && LocationApprox != true);
+    /// <summary>
+    /// Sent and AlreadyThere both show a tick; null or any other state shows nothing.
+    /// </summary>
     public string QrzText => Qrz switch { QrzSync.Sent or QrzSync.AlreadyThere => "✓", QrzSync.Pending => "…", QrzSync.Failed => "✗", _ => "" };
 }
