@@ -11,7 +11,9 @@ namespace FT710Remote.Scope
     {
         Standard,
         FrostedGlass,
-        IceGlass
+        IceGlass,
+        /// <summary>No glass: the plain passband layout.</summary>
+        Clean
     }
 
     public enum SpectrumPaletteKind
@@ -24,6 +26,10 @@ namespace FT710Remote.Scope
         /// numbers depend on this.
         /// </summary>
         MatrixGreen, InstrumentBlue = 14,
-        TsBlack
+        TsBlack,
+        /// <summary>Experimental kinds; their retired names are read back as InstrumentBlue.</summary>
+        GreyBlue, FlexBlue,
+        /// <summary>Kinds whose SOLID spectrum follows the palette's colours.</summary>
+        Thermal, Volcanic, Forest, Metallic, GalaxyCool, GalaxyHot
     }
 }

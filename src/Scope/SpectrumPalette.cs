@@ -8,22 +8,6 @@ using System.Windows.Media;
 
 namespace FT710Remote.Scope;
 
-/// <summary>Selectable spectrum + waterfall colour schemes.</summary>
-public enum SpectrumPaletteKind
-{
-    Blue, Purple, Red, Green, Orange,
-    SdrBlueGreen,
-    Yaesu,
-    DeepRedBlue,
-    RedBlue,
-    BlueRed,
-    SdrGreenBlue,
-    Cyan,
-    MatrixGreen,
-    InstrumentBlue,
-    TsBlack,
-}
-
 /// <summary>A selectable colour scheme. Two shapes: <see cref="PaletteShape.Ramp4"/> for four-stop
 /// ramps and <see cref="PaletteShape.Ramp6"/> for six-stop ramps.</summary>
 public sealed class SpectrumPalette

@@ -289,7 +289,42 @@ public static class SpectrumPaletteSetting
         [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         string? Experimental = null);
 
-    static void Save()
+    /// <summary>
+    /// Reads the persisted choice back: the stored experimental kind, else the catalogued palette,
+    /// with the endpoint overrides and the tuning. A missing or bad file gives Blue and the
+    /// defaults; an unknown name reads as Blue and an override that doesn't parse is dropped.
+    /// Rebuilds the LUT once and does not save.
+    /// </summary>
+    public static void Load()
+    {
+        Preferences? prefs = null;
+        try
+        {
+            prefs = JsonSerializer.Deserialize<Preferences>(File.ReadAllText(SettingsPath));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+        }
+
+        lock (_gate)
+        {
+            _overrides.Clear();
+            foreach (var (name, stored) in prefs?.Overrides ?? new())
+            {
+                if (TryParse(name, out var kind) && stored?.ToEndpoints() is { } endpoints)
+                {
+                    _overrides[kind] = endpoints;
+                }
+            }
+            _tuning = prefs?.Waterfall is { } w ? new WaterfallTuning(w.Floor, w.BlackWidth).Clamp() : WaterfallTuning.Default;
+        }
+
+        _basePalette = Parse(prefs?.Palette ?? "Blue").ToString();
+        _kind = Parse(prefs?.Experimental ?? _basePalette);
+        Rebuild();
+    }
+
+    public static void Save()
     {
         try
         {

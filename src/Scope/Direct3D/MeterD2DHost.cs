@@ -159,13 +159,13 @@ internal sealed class MeterD2DHost : HwndHost
                 var at = Point(frac, 42);
                 // Only SWR labels switch to the accent colour past BlueRangeStart; other kinds
                 // keep the plain text colour.
-                Text(label, _small, new Rect(at.X - 50, at.Y - 22, 100, 44), _kind == MeterKind.Swr && frac > blueRangeStart ? accent : text);
+                Text(label, _small, new Rect(at.X - 50, at.Y - 22, 100, 44), _kind == MeterKind.SWR && frac > blueRangeStart ? accent : text);
             }
         }
         var readoutAccent = ToColor4(palette.GpuAccent);
         var readout = alert == "Critical" ? ToColor4(palette.GpuCritical) : alert == "Warning" ? ToColor4(palette.GpuWarning) : alert == "Hot" ? ToColor4(palette.GpuHot) : readoutAccent;
         var pivot = new Vector2((float)MeterFaceLayout.Pivot.X, (float)MeterFaceLayout.Pivot.Y);
-        Line(pivot, Point(active ? fraction : 0, 10), ToColor4(_kind == MeterKind.Swr ? palette.GpuSignalNeedle : palette.GpuNeedle), 5);
+        Line(pivot, Point(active ? fraction : 0, 10), ToColor4(_kind == MeterKind.SWR ? palette.GpuSignalNeedle : palette.GpuNeedle), 5);
         var pivotDisc = new Ellipse(pivot, 11, 11);
         _brush.Color = ToColor4(palette.GpuPivotFill); _target.FillEllipse(pivotDisc, _brush);
         _brush.Color = ToColor4(palette.GpuPivotRim); _target.DrawEllipse(pivotDisc, _brush, 3);

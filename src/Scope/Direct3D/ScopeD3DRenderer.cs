@@ -9,6 +9,7 @@ using Vortice.Direct3D11;
 using Vortice.DirectWrite;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using FeatureLevel = Vortice.Direct3D.FeatureLevel;
 
 namespace FT710Remote.Scope.Direct3D;
 

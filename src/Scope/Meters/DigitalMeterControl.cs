@@ -3,12 +3,6 @@ using System.Windows.Media;
 
 namespace FT710Remote.Scope.Meters
 {
-    public enum ObsidianMeterFace
-    {
-        Bars,
-        Analog
-    }
-
     /// <summary>
     /// A skin draws onto the meter's DrawingContext; UsesGpuNeedle tells the meter the needle is
     /// drawn elsewhere.
