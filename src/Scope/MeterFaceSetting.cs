@@ -16,7 +16,7 @@ public static class MeterFaceSetting
     /// </summary>
     static MeterFaceStyle _style = MeterFaceStyle.Bars;
 
-    static readonly string SettingsPath =
+    internal static string SettingsPath { get; set; } =
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "FT710Remote", "meters.json");

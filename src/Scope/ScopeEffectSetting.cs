@@ -28,7 +28,7 @@ public static class ScopeEffectSetting
         LightningEnabled: false,
         LightningStrength: 0.35f,
         LightningFrequency: 0.2f);
-    private static readonly string SettingsPath = Path.Combine(
+    internal static string SettingsPath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "FT710Remote",
         "scope-effects.json");
