@@ -36,8 +36,15 @@ public sealed class CatShareSettings
         return result.Count > CatSerialShare.MaxPorts ? null : result;
     }
 
-    private static readonly string SettingsPath = Path.Combine(
+    internal static string SettingsPath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FT710Remote", "cat-share.json");
+
+    /// <summary>A missing or unreadable file gives sharing off on the default ports.</summary>
+    public static CatShareSettings Load()
+    {
+        try { return JsonSerializer.Deserialize<CatShareSettings>(File.ReadAllText(SettingsPath)) ?? new(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return new(); }
+    }
 
     public void Save()
     {

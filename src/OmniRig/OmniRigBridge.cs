@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using RigParams = FT710Remote.OmniRig.RigParam;
 
 namespace FT710Remote.OmniRig;
 
@@ -16,40 +17,6 @@ internal sealed class OmniRigBridge : IDisposable
     // One IF;FA;FB;VS;FT;TX;MD0;KP; write and the expected prefixed replies.
     private const string PollBatch = "IF;FA;FB;VS;FT;TX;MD0;KP;";
     private const int PollIntervalMs = 300;
-
-    private static class RigParams
-    {
-        public const int Unknown = 1;
-        public const int Freq = 2;
-        public const int FreqA = 4;
-        public const int FreqB = 8;
-        public const int Pitch = 16;
-        public const int RitOffset = 32;
-        public const int VfoAA = 128;
-        public const int VfoAB = 256;
-        public const int VfoBA = 512;
-        public const int VfoBB = 1024;
-        public const int VfoA = 2048;
-        public const int VfoB = 4096;
-        public const int VfoEqual = 8192;
-        public const int VfoSwap = 16384;
-        public const int SplitOn = 32768;
-        public const int SplitOff = 65536;
-        public const int RitOn = 131072;
-        public const int RitOff = 262144;
-        public const int XitOn = 524288;
-        public const int XitOff = 1048576;
-        public const int Rx = 2097152;
-        public const int Tx = 4194304;
-        public const int CwU = 8388608;
-        public const int CwL = 16777216;
-        public const int SsbU = 33554432;
-        public const int SsbL = 67108864;
-        public const int DigU = 134217728;
-        public const int DigL = 268435456;
-        public const int Am = 536870912;
-        public const int Fm = 1073741824;
-    }
 
     private readonly int _port;
     private readonly Thread _thread;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using FT710Remote.Cat;
-using FT710Remote.Protocol;
 using static FT710Remote.OmniRig.RigAccess;
 
 namespace FT710Remote.OmniRig
