@@ -32,6 +32,8 @@ public sealed class CatSerialShare : IAsyncDisposable
     }
 
     public TimeSpan PttLeaseTimeout { get; init; } = TimeSpan.FromMinutes(10);
+    /// <summary>Opens a configured port; tests on a pseudo-terminal, which has no DTR or RTS, swap it.</summary>
+    internal Action<SerialPort> OpenPort { get; init; } = static serial => serial.Open();
     public int BaudRate { get; init; } = 38400;
     /// <summary>
     /// Running means at least one port is open; the lease loop may still exist after every port has
@@ -83,7 +85,7 @@ public sealed class CatSerialShare : IAsyncDisposable
                 };
                 try
                 {
-                    serial.Open();
+                    OpenPort(serial);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
                 {

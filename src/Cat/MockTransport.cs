@@ -245,9 +245,9 @@ public sealed class MockTransport : ITransport, IInstrumentedCatTransport
             case "IF":
                 // The IF reply puts VFO A's nine-digit frequency, then its clarifier block, then
                 // the shared mode. OI does the same for VFO B.
-                return $"IF001{_state["FA"]:D9}{ClarInfo(0)}{_mode}0000000;";
+                return $"IF001{_state["FA"]:D9}{ClarInfo(0)}{_mode}00000;";
             case "OI":
-                return $"OI001{_state["FB"]:D9}{ClarInfo(1)}{_mode}0000000;";
+                return $"OI001{_state["FB"]:D9}{ClarInfo(1)}{_mode}00000;";
             case "FA": case "FB":
                 if (IsRead(body)) return $"{code}{_state[code]:D9};";
                 _state[code] = long.Parse(body[2..]);

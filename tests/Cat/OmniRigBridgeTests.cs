@@ -1,0 +1,29 @@
+using FT710Remote.Cat;
+using FT710Remote.OmniRig;
+using FT710Remote.Radio;
+
+namespace FT710Remote.Tests.Cat;
+
+public class OmniRigBridgeTests
+{
+    [Fact]
+    public async Task TheOmniRigObjectReadsAndWritesTheRadioThroughTheRawCatServer()
+    {
+        var radio = new RadioService();
+        radio.Connect(mock: true);
+        await using var server = new CatTcpServer(radio);
+        await server.StartAsync(CatLine.FreePort());
+        using var bridge = new OmniRigBridge(server.Port);
+        var rig = new OmniRigX(bridge).Rig1;
+
+        Assert.True(SpinWait.SpinUntil(() => rig.Status == RigStatus.Online, 5000));
+        Assert.Equal((14_195_000, 14_210_000, RigParam.SsbU, RigParam.VfoAA), (rig.FreqA, rig.FreqB, rig.Mode, rig.Vfo));
+        Assert.True(rig.IsParamWriteable(RigParam.CwU));
+
+        rig.FreqA = 7_074_000;
+        rig.Mode = RigParam.CwU;
+        Assert.True(SpinWait.SpinUntil(() => (rig.Freq, rig.Mode) == (7_074_000, RigParam.CwU), 5000));
+        Assert.Equal(("CW", 7_074_000L), (radio.State.Mode, radio.State.VfoA));
+        radio.Disconnect();
+    }
+}
