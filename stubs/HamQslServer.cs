@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace FT710Remote.Stubs;
 
-public sealed class HamQslServer : FeedServer
+public sealed class HamQslServer : HttpStandIn
 {
     private sealed record Indices(int Solarflux, int Sunspots, int Aindex, int Kindex, string Xray, string Signalnoise);
 
@@ -19,7 +19,7 @@ public sealed class HamQslServer : FeedServer
 
     public HamQslServer(int port = 0) : base(port) { }
 
-    protected override Reply Answer(HttpListenerRequest request)
+    protected override Reply Respond(HttpListenerRequest request, string body)
     {
         if (request.Url!.AbsolutePath != "/solarxml.php") return new Reply(404, "text/plain", "Not found");
         var i = JsonSerializer.Deserialize<Indices>(File.ReadAllText(DataPath("hamqsl.json")),

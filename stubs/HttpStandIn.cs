@@ -1,5 +1,6 @@
 // Shared by the HTTP stand-in servers: an HttpListener on 127.0.0.1 (a free port when 0 is
-// asked for) that hands each request to the server's own Answer.
+// asked for) that hands each request to the server's own Answer, or to its Respond where the
+// reply needs more (a Last-Modified time, or 304).
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -21,8 +22,21 @@ public abstract class HttpStandIn : IDisposable
     public int Port { get; }
     public Uri BaseAddress => new($"http://127.0.0.1:{Port}/");
 
-    /// <summary>The status, content type and body for one request.</summary>
-    protected abstract (int Status, string ContentType, string Body) Answer(string method, Uri url, string body);
+    protected sealed record Reply(int Status, string ContentType, string Body)
+    {
+        public DateTimeOffset? LastModified { get; init; }
+    }
+
+    /// <summary>The status, content type and body for one request; a server with no routes answers 404.</summary>
+    protected virtual (int Status, string ContentType, string Body) Answer(string method, Uri url, string body) =>
+        (404, "text/plain", "Not found");
+
+    /// <summary>The whole reply to one request.</summary>
+    protected virtual Reply Respond(HttpListenerRequest request, string body)
+    {
+        var (status, type, text) = Answer(request.HttpMethod, request.Url!, body);
+        return new Reply(status, type, text);
+    }
 
     /// <summary>The fields of a query or form body; ';' and '&amp;' both separate them.</summary>
     protected static Dictionary<string, string> Fields(string text)
@@ -44,16 +58,24 @@ public abstract class HttpStandIn : IDisposable
         {
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
             string body;
             using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
-            var (status, type, text) = Answer(context.Request.HttpMethod, context.Request.Url!, body);
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = type;
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
+            Reply reply;
+            try { reply = Respond(context.Request, body); }
+            catch (Exception ex) { reply = new Reply(500, "text/plain", ex.Message); }
+            var response = context.Response;
+            response.StatusCode = reply.Status;
+            response.Headers["Date"] = DateTime.UtcNow.ToString("R");
+            if (reply.LastModified is { } modified) response.Headers["Last-Modified"] = modified.ToString("R");
+            if (reply.Status != 304)
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(reply.Body);
+                response.ContentType = reply.ContentType;
+                response.ContentLength64 = bytes.Length;
+                await response.OutputStream.WriteAsync(bytes);
+            }
+            response.Close();
         }
     }
 

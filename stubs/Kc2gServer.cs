@@ -11,14 +11,14 @@ using System.Text.Json.Nodes;
 
 namespace FT710Remote.Stubs;
 
-public sealed class Kc2gServer : FeedServer
+public sealed class Kc2gServer : HttpStandIn
 {
     private sealed record Station(string Name, double Latitude, double Longitude, double Mufd, double? Cs, int MinutesAgo);
     private sealed record Data(List<double> Levels, double DegreesPerMhz, List<Station> Stations);
 
     public Kc2gServer(int port = 0) : base(port) { }
 
-    protected override Reply Answer(HttpListenerRequest request)
+    protected override Reply Respond(HttpListenerRequest request, string body)
     {
         var path = DataPath("kc2g.json");
         var data = JsonSerializer.Deserialize<Data>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;

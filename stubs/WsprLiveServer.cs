@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace FT710Remote.Stubs;
 
-public sealed class WsprLiveServer : FeedServer
+public sealed class WsprLiveServer : HttpStandIn
 {
     private static readonly Regex Query = new(
         @"^SELECT\s+(?<columns>[\w\s,]+?)\s+FROM\s+wspr\.rx\s+WHERE\s+tx_sign\s*=\s*'(?<call>[A-Z0-9/]+)'\s+AND\s+time\s*>\s*subtractHours\(now\(\),\s*(?<hours>\d+)\)\s+ORDER\s+BY\s+time\s+DESC\s+LIMIT\s+(?<limit>\d+)\s+FORMAT\s+JSONEachRow$",
@@ -22,7 +22,7 @@ public sealed class WsprLiveServer : FeedServer
     public WsprLiveServer(int port = 0) : base(port) =>
         _spots = JsonNode.Parse(File.ReadAllText(DataPath("wspr-live.json")))!.AsArray().Select(n => n!.AsObject()).ToList();
 
-    protected override Reply Answer(HttpListenerRequest request)
+    protected override Reply Respond(HttpListenerRequest request, string body)
     {
         var m = Query.Match((request.QueryString["query"] ?? "").Trim());
         if (!m.Success) return new Reply(400, "text/plain", "Code: 62. DB::Exception: Syntax error");

@@ -7,7 +7,7 @@ using System.Net;
 
 namespace FT710Remote.Stubs;
 
-public sealed class WsprNetServer : FeedServer
+public sealed class WsprNetServer : HttpStandIn
 {
     private static readonly string[] SpotFields =
         ["rcall", "rgrid", "rqrg", "date", "time", "sig", "dt", "drift", "tqrg", "tcall", "tgrid", "dbm", "version", "mode"];
@@ -18,7 +18,7 @@ public sealed class WsprNetServer : FeedServer
 
     public WsprNetServer(int port = 0) : base(port) { }
 
-    protected override Reply Answer(HttpListenerRequest request)
+    protected override Reply Respond(HttpListenerRequest request, string body)
     {
         if (request.Url!.AbsolutePath != "/post/") return new Reply(404, "text/plain", "Not found");
         var q = request.QueryString;
