@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         // Let the first screen draw and the radio connect before any network call, and
         // keep it quiet: an update that is not there is not announced.
         await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(4));
-        var update = await UpdateService.CheckAsync(manual: false);
+        var update = await UpdateService.CheckAsync(ignoreSkipped: false);
         // IsLoaded is checked after the awaits because the window may have closed during the delay
         // or the network call, and an unloaded owner cannot own the offer.
         if (update == null || !IsLoaded)
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var update = await UpdateService.CheckAsync(manual: true);
+        var update = await UpdateService.CheckAsync(ignoreSkipped: true);
         if (update == null)
         {
             MessageBox.Show(this,

@@ -22,10 +22,13 @@ public static class StartupTrace
     private static string? _path;
     private static string _lastStep = "(none)";
 
-    public static string LogPath =>
-        _path ??= Path.Combine(
+    public static string LogPath
+    {
+        get => _path ??= Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "FT710Remote", "startup.log");
+        internal set => _path = value;
+    }
 
     public static void Begin()
     {

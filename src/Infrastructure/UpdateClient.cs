@@ -32,7 +32,7 @@ public static class UpdateService
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
-    private static readonly string SkipPath = Path.Combine(
+    internal static string SkipPath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FT710Remote", "skipped-version.txt");
 
     /// <summary>

@@ -232,26 +232,26 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // Client-role fields read the remote control, media and session objects; a missing one
         // counts as not connected. Station-role fields read the effective station remote.
         var remote = new RemoteDiagnosticState(
-            Enabled: IsRemoteMode || RemoteHostingEnabled || DirectHostingEnabled,
-            Transport: transport,
+            RemoteModeEnabled: IsRemoteMode || RemoteHostingEnabled || DirectHostingEnabled,
+            Mode: transport,
             Role: IsRemoteMode ? "Client" : RemoteHostingEnabled || DirectHostingEnabled ? "Station" : "Local",
-            AccessGranted: IsRemoteMode ? RemoteConnected : effectiveRemote.IsPaired,
-            ControlConnected: remoteClientRole ? _remoteControl?.IsConnected == true : effectiveRemote.ControlSocketConnected,
-            AudioConnected: remoteClientRole ? _remoteMedia?.AudioSocketConnected == true : effectiveRemote.AudioSocketConnected,
-            ScopeConnected: remoteClientRole ? _remoteMedia?.ScopeSocketConnected == true : effectiveRemote.ScopeSocketConnected,
-            LastControlLatencyMs: null,
-            ControlStatus: effectiveRemote.Status,
+            Connected: IsRemoteMode ? RemoteConnected : effectiveRemote.IsPaired,
+            ControlSocketConnected: remoteClientRole ? _remoteControl?.IsConnected == true : effectiveRemote.ControlSocketConnected,
+            AudioSocketConnected: remoteClientRole ? _remoteMedia?.AudioSocketConnected == true : effectiveRemote.AudioSocketConnected,
+            ScopeSocketConnected: remoteClientRole ? _remoteMedia?.ScopeSocketConnected == true : effectiveRemote.ScopeSocketConnected,
+            ReconnectCount: null,
+            StationStatus: effectiveRemote.Status,
             ClientStatus: _remoteClientStatus,
-            LastProtocolFailure: _state.LastError,
-            TransmitActive: remoteClientRole ? _remoteSession?.TransmitPending == true : effectiveRemote.PttLeaseActive,
-            RxAudioPath: remoteClientRole
+            LastError: _state.LastError,
+            PttLeaseActive: remoteClientRole ? _remoteSession?.TransmitPending == true : effectiveRemote.PttLeaseActive,
+            RxAudioStreaming: remoteClientRole
                 ? _remoteMedia?.AudioStatus ?? "Not connected"
                 : _audio.IsRunning ? "Station RX audio bridge running" : "Not streaming",
-            TxAudioStatus: remoteClientRole
+            TxAudioStreaming: remoteClientRole
                 ? _remoteMedia?.MicrophoneStatus ?? "Not connected"
                 : effectiveRemote.RemoteTxAudioStatus,
             TxPacketsSent: _remoteMedia?.TxPacketsSent ?? 0,
-            LastTxPacketAt: _remoteMedia?.LastTxPacketUtc is { } sent && sent != default
+            LastTxPacket: _remoteMedia?.LastTxPacketUtc is { } sent && sent != default
                 ? new DateTimeOffset(sent, TimeSpan.Zero) : null);
         var technical = new Dictionary<string, object?>
         {
