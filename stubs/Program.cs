@@ -13,6 +13,8 @@ public static class Program
             "hamqth" => new HamQthServer(port),
             "qrz-logbook" => new QrzLogbookServer(port),
             "geocoder" => new GeocoderServer(port),
+            "updates" => new UpdateServer(port),
+            "uploads" => new UploadServer(port),
             _ => null,
         };
         if (server is null)
