@@ -8,7 +8,7 @@ namespace FT710Remote.Infrastructure;
 /// </summary>
 public static class FreewareAnnouncement
 {
-    public const bool Enabled = true;
+    private const bool Enabled = true;
 
     private static readonly string MarkerPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FT710Remote", "freeware-announcement.txt");
