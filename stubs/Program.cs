@@ -18,6 +18,8 @@ public static class Program
             "wspr-live" => new WsprLiveServer(port),
             "kc2g" => new Kc2gServer(port),
             "hamqsl" => new HamQslServer(port),
+            "updates" => new UpdateServer(port),
+            "uploads" => new UploadServer(port),
             _ => null,
         };
         if (server is null)
