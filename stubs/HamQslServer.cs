@@ -19,7 +19,7 @@ public sealed class HamQslServer : HttpStandIn
 
     public HamQslServer(int port = 0) : base(port) { }
 
-    protected override Reply Respond(HttpListenerRequest request, string body)
+    protected override Reply Respond(HttpListenerRequest request, byte[] body)
     {
         if (request.Url!.AbsolutePath != "/solarxml.php") return new Reply(404, "text/plain", "Not found");
         var i = JsonSerializer.Deserialize<Indices>(File.ReadAllText(DataPath("hamqsl.json")),

@@ -25,6 +25,8 @@ public abstract class HttpStandIn : IDisposable
     protected sealed record Reply(int Status, string ContentType, string Body)
     {
         public DateTimeOffset? LastModified { get; init; }
+        /// <summary>A binary body, sent instead of <see cref="Body"/>.</summary>
+        public byte[]? Bytes { get; init; }
     }
 
     /// <summary>The status, content type and body for one request; a server with no routes answers 404.</summary>
@@ -32,9 +34,9 @@ public abstract class HttpStandIn : IDisposable
         (404, "text/plain", "Not found");
 
     /// <summary>The whole reply to one request.</summary>
-    protected virtual Reply Respond(HttpListenerRequest request, string body)
+    protected virtual Reply Respond(HttpListenerRequest request, byte[] body)
     {
-        var (status, type, text) = Answer(request.HttpMethod, request.Url!, body);
+        var (status, type, text) = Answer(request.HttpMethod, request.Url!, Encoding.UTF8.GetString(body));
         return new Reply(status, type, text);
     }
 
@@ -59,10 +61,10 @@ public abstract class HttpStandIn : IDisposable
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
             catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            string body;
-            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
+            using var body = new MemoryStream();
+            await context.Request.InputStream.CopyToAsync(body);
             Reply reply;
-            try { reply = Respond(context.Request, body); }
+            try { reply = Respond(context.Request, body.ToArray()); }
             catch (Exception ex) { reply = new Reply(500, "text/plain", ex.Message); }
             var response = context.Response;
             response.StatusCode = reply.Status;
@@ -70,7 +72,7 @@ public abstract class HttpStandIn : IDisposable
             if (reply.LastModified is { } modified) response.Headers["Last-Modified"] = modified.ToString("R");
             if (reply.Status != 304)
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(reply.Body);
+                byte[] bytes = reply.Bytes ?? Encoding.UTF8.GetBytes(reply.Body);
                 response.ContentType = reply.ContentType;
                 response.ContentLength64 = bytes.Length;
                 await response.OutputStream.WriteAsync(bytes);

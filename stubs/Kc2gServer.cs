@@ -18,7 +18,7 @@ public sealed class Kc2gServer : HttpStandIn
 
     public Kc2gServer(int port = 0) : base(port) { }
 
-    protected override Reply Respond(HttpListenerRequest request, string body)
+    protected override Reply Respond(HttpListenerRequest request, byte[] body)
     {
         var path = DataPath("kc2g.json");
         var data = JsonSerializer.Deserialize<Data>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;

@@ -2,6 +2,7 @@
 // points the program here): GET /version.json answers the manifest of Data/updates/release.json
 // with the size and SHA-256 of its installer file worked out on each request, and GET
 // /downloads/FILE serves that installer.
+using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -11,14 +12,15 @@ public sealed class UpdateServer(int port = 0) : HttpStandIn(port)
 {
     private sealed record Release(string Version, string File, string Installer, string Released, string Notes);
 
-    protected override (int Status, string ContentType, string Body) Answer(string method, Uri url, string body)
+    protected override Reply Respond(HttpListenerRequest request, byte[] body)
     {
+        var url = request.Url!;
         var release = JsonSerializer.Deserialize<Release>(File.ReadAllText(DataPath("updates/release.json")), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
         var installer = File.ReadAllBytes(DataPath("updates/" + release.Installer));
         var download = "/downloads/" + release.File;
         if (url.AbsolutePath == "/version.json")
         {
-            return (200, "application/json", JsonSerializer.Serialize(new
+            return new Reply(200, "application/json", JsonSerializer.Serialize(new
             {
                 version = release.Version,
                 file = release.File,
@@ -30,7 +32,7 @@ public sealed class UpdateServer(int port = 0) : HttpStandIn(port)
             }));
         }
         return url.AbsolutePath == download
-            ? (200, "application/octet-stream", System.Text.Encoding.UTF8.GetString(installer))
-            : (404, "text/plain", "not found");
+            ? new Reply(200, "application/octet-stream", "") { Bytes = installer }
+            : new Reply(404, "text/plain", "not found");
     }
 }

@@ -22,7 +22,7 @@ public sealed class WsprLiveServer : HttpStandIn
     public WsprLiveServer(int port = 0) : base(port) =>
         _spots = JsonNode.Parse(File.ReadAllText(DataPath("wspr-live.json")))!.AsArray().Select(n => n!.AsObject()).ToList();
 
-    protected override Reply Respond(HttpListenerRequest request, string body)
+    protected override Reply Respond(HttpListenerRequest request, byte[] body)
     {
         var m = Query.Match((request.QueryString["query"] ?? "").Trim());
         if (!m.Success) return new Reply(400, "text/plain", "Code: 62. DB::Exception: Syntax error");

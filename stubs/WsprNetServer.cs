@@ -18,7 +18,7 @@ public sealed class WsprNetServer : HttpStandIn
 
     public WsprNetServer(int port = 0) : base(port) { }
 
-    protected override Reply Respond(HttpListenerRequest request, string body)
+    protected override Reply Respond(HttpListenerRequest request, byte[] body)
     {
         if (request.Url!.AbsolutePath != "/post/") return new Reply(404, "text/plain", "Not found");
         var q = request.QueryString;
