@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using FT710Remote.Protocol;
 using FT710Remote.Themes;
 
 namespace FT710Remote.Scope;
