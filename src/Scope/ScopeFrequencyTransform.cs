@@ -28,6 +28,13 @@ public readonly record struct ScopeFrequencyTransform(long LeftHz, long SpanHz)
         return last >= first ? sum / (last - first + 1) : bins[(int)Math.Round(binPos)];
     }
 
+    /// <summary>The frequency under <paramref name="x"/> on a panel <paramref name="width"/> wide that shows this window.</summary>
+    public long HzAt(double x, double width) =>
+        width <= 0 ? LeftHz : LeftHz + (long)Math.Round(x / width * SpanHz);
+
+    /// <summary>Where <paramref name="hz"/> falls on a panel <paramref name="width"/> wide that shows this window.</summary>
+    public double X(long hz, double width) => SpanHz <= 0 ? 0 : (double)(hz - LeftHz) / SpanHz * width;
+
     /// <summary>The frequency rounded to the nearest multiple of the step; a step of 0 or less leaves it as it is.</summary>
     public static long SnapToStep(long hz, long step) =>
         step <= 0 ? hz : (long)Math.Round((double)hz / step, MidpointRounding.AwayFromZero) * step;
