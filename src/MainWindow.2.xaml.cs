@@ -20,6 +20,7 @@ using FT710Remote.Diagnostics;
 using FT710Remote.Contrib;
 using FT710Remote.Input;
 using FT710Remote.Themes;
+using FT710Remote.ViewModels;
 using Microsoft.Win32;
 using System.IO;
 using System.Runtime.InteropServices;

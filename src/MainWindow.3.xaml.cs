@@ -18,9 +18,7 @@ using FT710Remote.Cat;
 using FT710Remote.Infrastructure;
 using FT710Remote.Input;
 using FT710Remote.Scope;
-using FT710Remote.Serial;
 using FT710Remote.Themes;
-using FT710Remote.Ui;
 using FT710Remote.ViewModels;
 using Microsoft.Win32;
 

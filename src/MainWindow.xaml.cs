@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using FT710Remote.Core;
 using FT710Remote.Infrastructure;
 using FT710Remote.Scope;
 using FT710Remote.ViewModels;
