@@ -67,6 +67,27 @@ public sealed class AudioVisualSource
         }
     }
 
+    /// <summary>
+    /// The CW decoder's stream read: copies the samples pushed after <paramref name="position"/>
+    /// (a count of pushed samples; negative means "from now"), oldest first, as many as fit, and
+    /// moves the position past them. After a Clear or a rate change it starts again from the new
+    /// history; samples older than the held history are lost. Returns the count copied.
+    /// </summary>
+    public int ReadFrom(ref long position, float[] destination)
+    {
+        lock (_gate)
+        {
+            if (position < 0) position = _written;
+            if (position > _written) position = 0;
+            position = Math.Max(position, _written - Capacity);
+            var count = (int)Math.Min(_written - position, destination.Length);
+            for (var i = 0; i < count; i++)
+                destination[i] = _ring[(int)((position + i) & (Capacity - 1))];
+            position += count;
+            return count;
+        }
+    }
+
     /// <summary>Forgets the history, so the displays show no audio until the next push.</summary>
     public void Clear()
     {

@@ -832,6 +832,3 @@ public sealed class CwDecoder
         }
     }
 }
-
-/// <summary>Locked to the set pitch, an offset tone, or no strong tone core</summary>
-public enum CwPitchLock { NoSignal, Locked, Offset }
