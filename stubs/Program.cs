@@ -9,6 +9,7 @@ public static class Program
         var port = args.Length > 1 ? int.Parse(args[1]) : 0;
         IDisposable? server = name switch
         {
+            "cw-upload" => new CwUploadServer(port),
             _ => null,
         };
         if (server is null)
