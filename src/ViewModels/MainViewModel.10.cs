@@ -1,17 +1,9 @@
-using FT710Remote.Agc;
 using FT710Remote.Audio;
-using FT710Remote.Audible;
 using FT710Remote.Cat;
-using FT710Remote.Debugging;
-using FT710Remote.HardwareButtons;
-using FT710Remote.Hid;
 using FT710Remote.Remote;
 using FT710Remote.Radio;
-using FT710Remote.Rtty;
 using FT710Remote.Scope;
-using FT710Remote.UI;
 using FT710Remote.Protocol;
-using FT710Remote.Adif;
 using FT710Remote.Contrib;
 using FT710Remote.Diagnostics;
 using NAudio.Wave;

@@ -520,12 +520,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // values rather than being reset.
         if (s.TxEq.Count > 0)
         {
-            Eq1.ApplyFromState(bbd(s, "eq1f"), bbd(s, "eq1l"), bbd(s, "eq1b"));
-            Eq2.ApplyFromState(bbd(s, "eq2f"), bbd(s, "eq2l"), bbd(s, "eq2b"));
-            Eq3.ApplyFromState(bbd(s, "eq3f"), bbd(s, "eq3l"), bbd(s, "eq3b"));
-            Eq4.ApplyFromState(bbd(s, "eq4f"), bbd(s, "eq4l"), bbd(s, "eq4b"));
-            Eq5.ApplyFromState(bbd(s, "eq5f"), bbd(s, "eq5l"), bbd(s, "eq5b"));
-            Eq6.ApplyFromState(bbd(s, "eq6f"), bbd(s, "eq6l"), bbd(s, "eq6b"));
+            Eq1.ApplyFromState(TxEqValue(s, "eq1f"), TxEqValue(s, "eq1l"), TxEqValue(s, "eq1b"));
+            Eq2.ApplyFromState(TxEqValue(s, "eq2f"), TxEqValue(s, "eq2l"), TxEqValue(s, "eq2b"));
+            Eq3.ApplyFromState(TxEqValue(s, "eq3f"), TxEqValue(s, "eq3l"), TxEqValue(s, "eq3b"));
+            Eq4.ApplyFromState(TxEqValue(s, "eq4f"), TxEqValue(s, "eq4l"), TxEqValue(s, "eq4b"));
+            Eq5.ApplyFromState(TxEqValue(s, "eq5f"), TxEqValue(s, "eq5l"), TxEqValue(s, "eq5b"));
+            Eq6.ApplyFromState(TxEqValue(s, "eq6f"), TxEqValue(s, "eq6l"), TxEqValue(s, "eq6b"));
         }
         if (s.AmcRelease != _amcRelease)
         {

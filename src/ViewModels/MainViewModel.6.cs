@@ -8,11 +8,8 @@ using FT710Remote.Audio;
 using FT710Remote.Cw;
 using FT710Remote.Cw.Keyers;
 using FT710Remote.Cat;
-using FT710Remote.Log;
 using FT710Remote.Radio;
 using FT710Remote.Remote;
-using FT710Remote.Server;
-using FT710Remote.Wsjtx;
 
 namespace FT710Remote.ViewModels;
 
@@ -564,10 +561,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // no notification.
         if (_vfoFieldsContext == ctx) return;
         _vfoFieldsContext = ctx;
-        SetList(ref _vfoAFieldsTop, VfoFieldsTop(_state.VfoA ?? 0), nameof(VfoAFieldsTop));
-        SetList(ref _vfoBFieldsTop, VfoFieldsTop(_state.VfoB ?? 0), nameof(VfoBFieldsTop));
-        SetList(ref _vfoAFieldsBottom, VfoFieldsBottom(_state.VfoA ?? 0), nameof(VfoAFieldsBottom));
-        SetList(ref _vfoBFieldsBottom, VfoFieldsBottom(_state.VfoB ?? 0), nameof(VfoBFieldsBottom));
+        SetFieldsIfChanged(ref _vfoAFieldsTop, VfoFieldsTop(_state.VfoA ?? 0), nameof(VfoAFieldsTop));
+        SetFieldsIfChanged(ref _vfoBFieldsTop, VfoFieldsTop(_state.VfoB ?? 0), nameof(VfoBFieldsTop));
+        SetFieldsIfChanged(ref _vfoAFieldsBottom, VfoFieldsBottom(_state.VfoA ?? 0), nameof(VfoAFieldsBottom));
+        SetFieldsIfChanged(ref _vfoBFieldsBottom, VfoFieldsBottom(_state.VfoB ?? 0), nameof(VfoBFieldsBottom));
     }
 
     // Frequency of the selected VFO.

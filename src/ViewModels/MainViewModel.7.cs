@@ -7,16 +7,11 @@ using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using FT710Remote.Cat;
 using FT710Remote.Cluster;
-using FT710Remote.Digital;
-using FT710Remote.Macros;
 using FT710Remote.Logbook;
 using FT710Remote.Radio;
-using FT710Remote.Relay;
 using FT710Remote.Remote;
 using FT710Remote.Scope;
-using FT710Remote.Spectrum;
 using FT710Remote.Audio;
-using FT710Remote.Update;
 
 namespace FT710Remote.ViewModels;
 /// Property display strings live here rather than in the
