@@ -29,6 +29,8 @@ public interface IRadioSession
         QueueScopePan(left);
     }
     void SetControl(string name, double value, bool readBack = true); // readBack false for per-detent writes
+    // Transmit power in watts: the radio's own power control.
+    void SetPowerWatts(int watts, bool readBack = true) => SetControl("tx_power", watts, readBack);
     void SetFrequency(char vfo, long hz);
     void SetMode(string mode);
     void SetPtt(bool on);

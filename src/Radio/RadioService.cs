@@ -79,6 +79,9 @@ public sealed class RadioService : IRadioSession, IExternalCatEndpoint
     private int _keyDownPending;
     private volatile bool _awaitingReleaseConfirm;
     private const int ReleaseSettleMs = 400;
+    /// <summary>How long the scope is left to redraw after its fixed window moves before the next
+    /// recentre is sent, so quick retunes collapse into the latest one.</summary>
+    public const int ScopeRecentreSettleMs = 150;
     private const int MaxReleaseRetries = 5;
     private long _releaseCommandedTicks;
     private int _releaseRetries;
