@@ -46,6 +46,25 @@ public static class RadioMenuCatalog
     .Concat(TxEq("PROC EQ", 11))
     .ToDictionary(item => item.Address, StringComparer.Ordinal);
 
+    private static readonly Dictionary<string, string> Sections = new()
+    {
+        ["01"] = "RADIO SETTING", ["02"] = "CW SETTING", ["03"] = "OPERATION SETTING",
+    };
+
+    private static readonly Dictionary<string, string> Titles = new()
+    {
+        ["0101"] = "MODE SSB", ["0102"] = "MODE AM", ["0103"] = "MODE FM", ["0104"] = "MODE DATA",
+        ["0201"] = "MODE CW", ["0202"] = "KEYER",
+        ["0301"] = "GENERAL", ["0303"] = "TX AUDIO", ["0304"] = "TX GENERAL",
+    };
+
+    /// <summary>The items by submenu (the first four digits of the address), in menu order.</summary>
+    public static IReadOnlyList<RadioMenuGroup> Groups { get; } = Items.Values
+        .OrderBy(item => item.Address, StringComparer.Ordinal)
+        .GroupBy(item => item.Address[..4])
+        .Select(group => new RadioMenuGroup(Sections[group.Key[..2]], Titles[group.Key], group.ToList()))
+        .ToList();
+
     /// <summary>The item at a six-digit menu address, or null when the console does not address it.</summary>
     public static RadioMenuItem? Find(string address6) => Items.GetValueOrDefault(address6);
 
