@@ -6,6 +6,7 @@ using FT710Remote.Scope;
 using FT710Remote.Protocol;
 using FT710Remote.Contrib;
 using FT710Remote.Diagnostics;
+using FT710Remote.Infrastructure;
 using NAudio.Wave;
 using Microsoft.Win32;
 using System;

@@ -21,8 +21,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var d = _uiDispatcher;
         // With no dispatcher, or when already on the UI thread, the state is applied directly.
         // Otherwise Invoke blocks the caller until the UI has applied it.
-        if (d is null || d.CheckAccess()) Apply(s);
-        else if (!d.HasShutdownStarted) d.Invoke(() => Apply(s));
+        if (d is null || d.CheckAccess()) ApplyState(s);
+        else if (!d.HasShutdownStarted) d.Invoke(() => ApplyState(s));
         // else: the dispatcher is shutting down; the state is discarded.
     }
 
@@ -529,6 +529,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// </summary>
     internal static int? ParseIntParameter(object? p)
         => p is int i ? i : p is string s && int.TryParse(s, out var n) ? n : null;
+    // A radio CW memory slot (1-5) from a command parameter.
+    private static int? ParseCwMemorySlot(object? p) => ParseIntParameter(p) is int slot and >= 1 and <= 5 ? slot : null;
     private void SetFieldsIfChanged(ref IReadOnlyList<VfoField>? current, IReadOnlyList<VfoField> next, string name)
     {
         // A null current value always takes the new list and notifies. After that, a

@@ -548,7 +548,7 @@ namespace FT710Remote.ViewModels
                 // The path is chosen from the current mode: voice modes use the voice keyer, and
                 // CW uses the radio's memory slot one above the button index.
                 CqMessagePath path = CqMessageRouter.Choose(CurrentMode, CwMemoryPlaybackSupported);
-                if (path == CqMessagePath.Voice)
+                if (path == CqMessagePath.VoiceRecording)
                 {
                     if (VoiceKeyer.QuickTransmitCommand.CanExecute(p))
                         VoiceKeyer.QuickTransmitCommand.Execute(p);
@@ -568,7 +568,7 @@ namespace FT710Remote.ViewModels
                 CqMessagePath path = CqMessageRouter.Choose(CurrentMode, CwMemoryPlaybackSupported);
                 if (path == CqMessagePath.CwRadioMemory)
                     return CanStartCwMemory(index + 1);
-                return path == CqMessagePath.Voice && VoiceKeyer.QuickTransmitCommand.CanExecute(p);
+                return path == CqMessagePath.VoiceRecording && VoiceKeyer.QuickTransmitCommand.CanExecute(p);
             });
             PlayCwMemoryCommand = new RelayCommand(p =>
             {

@@ -425,6 +425,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
+    // The scan's own filter has already left this station out; the list, selection and status
+    // text are shown as DiscoveryResults shows them.
+    private void UpdateDiscoveredDirectHosts(List<DirectRemoteDiscoveredHost> hosts, int answered)
+        => new DiscoveryResults { owner = this, found = hosts }.Show();
+
     public string FirewallStatusText => _firewallStatus?.Message ?? "";
     public bool FirewallNeedsAttention => _firewallStatus?.NeedsAttention ?? false;
     public bool FirewallCanRepair => _firewallStatus?.CanRepair ?? false;
@@ -452,6 +457,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 if (task.IsCompletedSuccessfully) ApplyFirewallStatus(task.Result);
             }, TaskScheduler.Default);
     }
+
+    // FirewallCheck takes the result to the UI thread and applies it.
+    private void ApplyFirewallStatus(FirewallStatus status)
+        => new FirewallCheck { owner = this }.OnChecked(Task.FromResult(status));
 
     private async Task ConfigureFirewallAsync()
     {
@@ -801,8 +810,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             dispatcher.BeginInvoke(() => SaveInternetStation(grant));
             return;
         }
-        // The visible list gains an entry only when the store reports a new station.
-        if (_directStationStore.Upsert(grant)) SavedDirectStations.Add(grant);
+        // A station saved before under the same id is replaced, in the store and in the list.
+        new PairingGrantSave { owner = this, grant = grant }.Save();
     }
 
     private void ForgetDirectStation(DirectSavedStation? station)

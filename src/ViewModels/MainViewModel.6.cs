@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Windows.Input;
 using FT710Remote.Audio;
 using FT710Remote.Cw;
-using FT710Remote.Cw.Keyers;
 using FT710Remote.Cat;
 using FT710Remote.Radio;
 using FT710Remote.Remote;

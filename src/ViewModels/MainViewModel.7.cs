@@ -671,7 +671,7 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
                         if (TransitionContextCurrent(radio, generation) && cwJump is { } target)
                         {
                             radio.SetFrequency(jumpVfo, target.FrequencyHz);
-                            radio.SetPowerWatts((int)Math.Round(target.PowerWatts!.Value), false);
+                            if (target.PowerWatts is { } watts) radio.SetPowerWatts((int)Math.Round(watts), false);
                             ApplyStackedWidth(radio, target);
                         }
                     }

@@ -206,7 +206,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // edge is above it. For example, 14,000,000 and 14,100,000 give 14,050,000. Otherwise it
         // falls back to the active VFO, or 0. The span is floored at 0 for an inverted window.
         var scope = new ScopeDiagnosticState(
-            scopeHealth.RowGenerationActive, scopeHealth.ReaderCadence, scopeHealth.LastReadMs,
+            scopeHealth.Running, scopeHealth.Status, scopeHealth.Frames,
             lastGenuineFrame, frameRate, _state.ScopeWinLeft, _state.ScopeWinRight,
             _state.ScopeWinLeft is > 0 and var left &&
             _state.ScopeWinRight > left

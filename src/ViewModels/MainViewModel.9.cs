@@ -348,7 +348,7 @@ namespace FT710Remote.ViewModels
             // Once the profile is no longer active, the operator's previous audio state
             // (mic source / chain) is put back as well.
             var failed = result.Outcome is EssbOutcome.Deferred or EssbOutcome.WrongMode or
-                EssbOutcome.LinkDown or EssbOutcome.NotVerified;
+                EssbOutcome.Unreadable or EssbOutcome.NotVerified;
             ApplyOnUi(() =>
             {
                 EssbStatus = message;
@@ -429,9 +429,9 @@ namespace FT710Remote.ViewModels
                 : $"leaving SSB for {s.Mode}");
             // After a failed automatic restore no further attempts are made, so each state update
             // does not retry; a new preset request clears the flag.
-            if (result.Outcome is EssbOutcome.LinkDown or EssbOutcome.NotVerified)
+            if (result.Outcome is EssbOutcome.Unreadable or EssbOutcome.NotVerified)
                 _essbAutoRestoreFailed = true;
-            if (result.Outcome != EssbOutcome.NotInUse)
+            if (result.Outcome != EssbOutcome.Unchanged)
                 ReportEssb(EssbPreset.Off, result);
         }
 
@@ -560,7 +560,7 @@ namespace FT710Remote.ViewModels
                 OnChanged(nameof(FmUsbModGainText));
                 // While the FM profile is enabled, sliding re-applies the FM value immediately.
                 if (FmAudioProfileEnabled && _txAudioEnabled && IsConnected)
-                    _usbRoute.ApplyGainChange(_svc.State.Mode ?? "", fmProfile: true);
+                    _usbRoute.ApplyGainChange(_svc.State.Mode ?? "", fmGainChanged: true);
             }
         }
 
@@ -621,7 +621,7 @@ namespace FT710Remote.ViewModels
                     : _fmMicProfile.IsActive
                         ? _fmMicProfile.Restore($"leaving FM for {state.Mode}")
                         : default(FmMicProfileResult);
-                if (result.Outcome != FmMicProfileOutcome.NotInUse)
+                if (result.Outcome != FmMicProfileOutcome.Unchanged)
                     ReportFmProfile(result);
             }
             // Same condition as in UpdateTxAudioRoute: compatibility mode without VOX prepares the

@@ -376,6 +376,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _microphoneMonitor.Dispose();
         _radioRxMonitor.Dispose();
         _stationRemote.EmergencyStop("Application shutting down");
+        _directStationRemote?.EmergencyStop("Application shutting down");
         KeyboardCw.Dispose();
         Paddle.Dispose();
         Amplifier.Dispose();
@@ -420,6 +421,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         try { _svc.SetPtt(false); } catch { }
         try { _remoteSession?.SetPtt(false); } catch { }
         try { _stationRemote.EmergencyStop("Application updating"); } catch { }
+        try { _directStationRemote?.EmergencyStop("Application updating"); } catch { }
     }
 
     private async Task ApplyCatShareSettingAsync()
@@ -698,6 +700,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             _svc.SetCwFullBreakIn(value);
         }
     }
+    /// <summary>Whether the radio has reported its break-in type (SEMI or FULL) yet.</summary>
+    public bool CwBreakInTypeKnown => _state.CwFullBreakIn is not null;
 
     public void CwSpotDown() { if (CwSpotEditable && CwModeActive) _localSvc.SetCwSpot(true); }
     /// <summary>
