@@ -66,6 +66,9 @@ public sealed class CwKeyboardViewModel : INotifyPropertyChanged, IDisposable
 
     public bool IsSending => _sending is not null;
 
+    /// <summary>A remote station's radio: while set, text is handed to the station to key.</summary>
+    public IRemoteCwTextSender? Remote { get; set; }
+
     public bool CanSend { get => _canSend; private set { if (_canSend == value) return; _canSend = value; Changed(); } }
 
     public string Status { get => _status; private set { if (_status == value) return; _status = value; Changed(); } }
@@ -81,6 +84,7 @@ public sealed class CwKeyboardViewModel : INotifyPropertyChanged, IDisposable
 
     private string? Refusal()
     {
+        if (Remote is { } remote) return RemoteRefusal(remote);
         var state = _radio.State;
         if (!state.Connected) return "DISCONNECTED";
         if (state.Mode is not ("CW" or "CW-L" or "CW-R")) return "RADIO NOT IN CW";
@@ -90,6 +94,19 @@ public sealed class CwKeyboardViewModel : INotifyPropertyChanged, IDisposable
         if (state.Tuner == 3) return "TUNING";
         if (_radio.CwMemoryPlaybackActive) return "RADIO CW MEMORY PLAYING";
         if (_keying?.UseRtsForCwPtt == true && !_radio.SupportsComputerCwPtt) return "RTS PTT NEEDS THE STANDARD PORT";
+        return null;
+    }
+
+    private static string? RemoteRefusal(IRemoteCwTextSender remote)
+    {
+        var state = remote.State;
+        if (!state.Connected) return "DISCONNECTED";
+        if (state.Mode is not ("CW" or "CW-L" or "CW-R")) return "RADIO NOT IN CW";
+        if (!remote.SupportsCwText) return "THE STATION CAN'T KEY CW TEXT";
+        if (state.Powered == false) return "RADIO OFF";
+        if (state.Ptt) return "TRANSMITTING";
+        if (state.Tuner == 3) return "TUNING";
+        if (remote.CwTextActive) return "THE STATION IS SENDING CW";
         return null;
     }
 
@@ -121,6 +138,14 @@ public sealed class CwKeyboardViewModel : INotifyPropertyChanged, IDisposable
         var transmitter = new MorseTransmitter(_radio.SetComputerCwKey, _sidetone, Wait);
         try
         {
+            if (Remote is { } remote)
+            {
+                // The station keys it; its length at this speed bounds the wait for the end.
+                var length = MorseCode.Encode(text, out _).Sum(element => element.Units) * MorseCode.UnitMilliseconds(wpm);
+                var sent = await remote.SendCwTextAsync(text, wpm, TimeSpan.FromMilliseconds(length), cancel.Token);
+                Status = sent ? "SENT" : "NOT SENT BY THE STATION";
+                return sent;
+            }
             // A thread of its own, off the caller's, so element timing waits on nothing else.
             await Task.Factory.StartNew(() =>
             {
@@ -159,6 +184,7 @@ public sealed class CwKeyboardViewModel : INotifyPropertyChanged, IDisposable
         if (_sending is not { } sending) return;
         Status = reason;
         sending.Cancel();
+        Remote?.StopCwText();
     }
 
     public void Dispose()

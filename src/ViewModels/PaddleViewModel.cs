@@ -28,6 +28,11 @@ public sealed class PaddleViewModel : INotifyPropertyChanged, IDisposable
     private volatile bool _keyDown;
     private int _wpm = 20;
     private string _status = "";
+    // Remote keying: a key-up longer than this ends the burst (the station ends one 800 ms after it).
+    private const double BurstGapMs = 600;
+    private long _burst;
+    private int _sequence;
+    private double _burstStartMs, _lastUpMs = double.NegativeInfinity;
 
     public PaddleViewModel(RadioService radio, Func<bool> mayKey, CwSidetonePlayer sidetone, Func<int> pitch,
         Func<(bool, float)> sidetoneSettings, string settingsPath)
@@ -58,6 +63,9 @@ public sealed class PaddleViewModel : INotifyPropertyChanged, IDisposable
     public bool UsesCtrlKeys => _settings.Source == PaddleSource.CtrlKeys;
 
     public bool IsKeying => _keyDown || _runner?.Busy == true;
+
+    /// <summary>A remote station's radio: while set, key changes go to the station to play.</summary>
+    public IRemoteCwKeySender? Remote { get; set; }
 
     public string Status { get => _status; private set { if (_status == value) return; _status = value; Changed(); } }
 
@@ -108,13 +116,34 @@ public sealed class PaddleViewModel : INotifyPropertyChanged, IDisposable
     private void OnKey(bool down, double atMs)
     {
         if (down && !_mayKey()) return;
-        try { _radio.SetComputerCwKey(down); }
-        catch (InvalidOperationException ex) { Status = ex.Message; return; }
+        if (Remote is { } remote) SendRemote(remote, down, atMs);
+        else
+        {
+            try { _radio.SetComputerCwKey(down); }
+            catch (InvalidOperationException ex) { Status = ex.Message; return; }
+        }
         var (enabled, volume) = _sidetoneSettings();
         if (down && enabled) _sidetone.Start(_pitch(), volume);
         _sidetone.SetTone(down && enabled);
         _keyDown = down;
         Changed(nameof(IsKeying));
+    }
+
+    /// <summary>
+    /// One key change to the station. A key-down after a long enough key-up starts a new burst,
+    /// which the station times afresh; within a burst each change carries its time from the
+    /// burst's start, and the station holds changes back by the chosen delay to absorb jitter.
+    /// </summary>
+    private void SendRemote(IRemoteCwKeySender remote, bool down, double atMs)
+    {
+        if (down && atMs - _lastUpMs > BurstGapMs)
+        {
+            _burst++;
+            _sequence = 0;
+            _burstStartMs = atMs;
+        }
+        if (!down) _lastUpMs = atMs;
+        remote.SendCwKey(_burst, _sequence++, atMs - _burstStartMs, down, false, _settings.StationDelayMs);
     }
 
     /// <summary>Opens the chosen input and sets the keyer's mode.</summary>
