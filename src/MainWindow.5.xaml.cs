@@ -16,9 +16,6 @@ using FT710Remote.Scope;
 using FT710Remote.Themes;
 using System.Linq;
 using FT710Remote.Audio;
-using FT710Remote.Research;
-using FT710Remote.Relay;
-using FT710Remote.Relay.Responders;
 using Microsoft.Web.WebView2.Core;
 
 namespace FT710Remote;

@@ -20,6 +20,7 @@ public static class Program
             "hamqsl" => new HamQslServer(port),
             "updates" => new UpdateServer(port),
             "uploads" => new UploadServer(port),
+            "relay" => new RelayServer(port),
             _ => null,
         };
         if (server is null)

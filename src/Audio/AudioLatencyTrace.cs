@@ -41,4 +41,33 @@ public sealed class AudioLatencyTrace
         }
         RemoteTimingTrace.Log("audio", line);
     }
+
+    /// <summary>Starts a new window, forgetting what was sampled so far.</summary>
+    public void Reset()
+    {
+        lock (_gate) ClearWindow();
+    }
+
+    /// <summary>Logs the window so far, tagged with why it ends (such as the end of an over), and starts a new one.</summary>
+    public void Flush(string reason)
+    {
+        if (!RemoteTimingTrace.Enabled) return;
+        string line;
+        lock (_gate)
+        {
+            if (_count == 0) return;
+            line = $"{_name} ({reason}): {_count} samples, min {_min:F1} ms, mean {_sum / _count:F1} ms, max {_max:F1} ms, dry {_dry}";
+            ClearWindow();
+        }
+        RemoteTimingTrace.Log("audio", line);
+    }
+
+    private void ClearWindow()
+    {
+        _windowStart = Stopwatch.GetTimestamp();
+        _count = _dry = 0;
+        _sum = 0;
+        _min = double.MaxValue;
+        _max = double.MinValue;
+    }
 }

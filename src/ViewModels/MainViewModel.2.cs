@@ -7,7 +7,6 @@ using FT710Remote.Audio;
 using FT710Remote.Cw;
 using FT710Remote.Diagnostics;
 using FT710Remote.Infrastructure;
-using FT710Remote.Network;
 using FT710Remote.Protocol;
 using FT710Remote.Radio;
 using FT710Remote.Remote;

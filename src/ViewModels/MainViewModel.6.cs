@@ -11,7 +11,6 @@ using FT710Remote.Cat;
 using FT710Remote.Log;
 using FT710Remote.Radio;
 using FT710Remote.Remote;
-using FT710Remote.Server;
 using FT710Remote.Wsjtx;
 
 namespace FT710Remote.ViewModels;

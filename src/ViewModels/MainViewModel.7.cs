@@ -11,7 +11,6 @@ using FT710Remote.Digital;
 using FT710Remote.Macros;
 using FT710Remote.Logbook;
 using FT710Remote.Radio;
-using FT710Remote.Relay;
 using FT710Remote.Remote;
 using FT710Remote.Scope;
 using FT710Remote.Spectrum;

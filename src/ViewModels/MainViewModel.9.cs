@@ -12,7 +12,6 @@ using FT710Remote.Protocol;
 using FT710Remote.Radio;
 using FT710Remote.Audio;
 using FT710Remote.Remote;
-using FT710Remote.Relay;
 using FT710Remote.Rigctld;
 using FT710Remote.Spectrum;
 using FT710Remote.Logging;
