@@ -21,6 +21,7 @@ public static class Program
             "updates" => new UpdateServer(port),
             "uploads" => new UploadServer(port),
             "relay" => new RelayServer(port),
+            "cw-upload" => new CwUploadServer(port),
             _ => null,
         };
         if (server is null)
