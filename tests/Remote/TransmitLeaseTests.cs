@@ -26,8 +26,8 @@ public sealed class TransmitLeaseTests : IDisposable
         Assert.True(station.Service.PttLeaseActive);
 
         pair.Client.SetPtt(false);
-        Assert.True(SpinWait.SpinUntil(() => !station.Service.PttLeaseActive, RemoteStation.Wait));
-        Assert.Equal("TX0;", station.Cat.CommandLog.Last(c => c is "TX0;" or "TX1;"));
+        Assert.True(SpinWait.SpinUntil(() => !station.Service.PttLeaseActive &&
+            station.Cat.CommandLog.LastOrDefault(c => c is "TX0;" or "TX1;") == "TX0;", RemoteStation.Wait));
     }
 
     [Fact]
