@@ -15,7 +15,9 @@ public sealed class DxClusterTests
         Environment.SetEnvironmentVariable("CONSOLE710_CLUSTER_URL", $"telnet://127.0.0.1:{port}");
         DxClusterViewModel.ReconnectDelay = TimeSpan.FromMilliseconds(200);
         DxSpot? tuned = null;
-        var cluster = new DxClusterViewModel(() => "m0tst", call => call == "JA1ABC", spot => tuned = spot);
+        // Made off xunit's context, whose posts may run out of order: spots then arrive in order, as
+        // on the UI thread.
+        var cluster = await Task.Run(() => new DxClusterViewModel(() => "m0tst", call => call == "JA1ABC", spot => tuned = spot));
         try
         {
             // The history asked for after login, marked against the log.
