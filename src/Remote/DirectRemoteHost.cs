@@ -187,10 +187,11 @@ internal sealed class DirectRemoteHost : IAsyncDisposable
         }
         var join = request.Read<JoinRequest>();
         string? clientId = null, credential = null;
-        var refusal = join is null ? "The request was not understood." : Admit(request.Type, join, out clientId, out credential);
         Peer? station;
         lock (_gate) station = _station;
-        if (refusal is null && station is null) refusal = "The station is not ready. Try again in a moment.";
+        var refusal = join is null ? "The request was not understood."
+            : station is null ? "The station is not ready. Try again in a moment."
+            : Admit(request.Type, join, out clientId, out credential);
         if (refusal is not null)
         {
             await link.SendAsync(ControlEnvelope.Create("error", new ErrorMessage(refusal)));

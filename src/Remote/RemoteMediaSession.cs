@@ -58,7 +58,7 @@ internal sealed class RemoteMediaSession : VoiceKeyerViewModel.IRemoteMessageSen
     public event Action<CapturedAudioChunk>? AudioCaptured;
 
     public string? MicrophoneDeviceId { get; set; }
-    public string? SpeakerDeviceId { get; private set; }
+    public string? SpeakerDeviceId { get; set; }
     public AudioVisualSource RxVisual { get; } = new();
     public AudioVisualSource TxVisual { get; } = new();
     public string MicrophoneStatus { get; private set; } = "microphone off";
