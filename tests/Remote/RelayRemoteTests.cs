@@ -18,6 +18,7 @@ public sealed class RelayRemoteTests : IDisposable
 
     public void Dispose()
     {
+        Environment.SetEnvironmentVariable("CONSOLE710_RELAY_URL", null);
         _relay.Dispose();
         Directory.Delete(_folder, true);
     }
