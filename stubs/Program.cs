@@ -20,6 +20,7 @@ public static class Program
             "hamqsl" => new HamQslServer(port),
             "updates" => new UpdateServer(port),
             "uploads" => new UploadServer(port),
+            "relay" => new RelayServer(port),
             "cw-upload" => new CwUploadServer(port),
             _ => null,
         };
