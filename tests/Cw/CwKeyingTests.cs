@@ -59,10 +59,13 @@ public class CwKeyingTests
     }
 
     [Theory]
-    [InlineData(PaddleMode.IambicB, new double[] { 0, 60, 120, 300, 360, 420 })]
-    [InlineData(PaddleMode.IambicA, new double[] { 0, 60, 120, 300 })]
-    public void SqueezedPaddlesAlternateAndOnlyIambicBAddsTheLatchedElement(PaddleMode mode, double[] changes)
+    // The mode goes by name: theory data of the program's own enums is not discovered now that
+    // the program is an executable.
+    [InlineData(nameof(PaddleMode.IambicB), new double[] { 0, 60, 120, 300, 360, 420 })]
+    [InlineData(nameof(PaddleMode.IambicA), new double[] { 0, 60, 120, 300 })]
+    public void SqueezedPaddlesAlternateAndOnlyIambicBAddsTheLatchedElement(string modeName, double[] changes)
     {
+        var mode = Enum.Parse<PaddleMode>(modeName);
         // Both paddles squeezed at 0 and released during the dah, at 20 WPM (60 ms dits).
         var events = Keyer(mode, (0, true, true), (150, false, false));
         Assert.Equal(changes, events.Select(e => e.At));

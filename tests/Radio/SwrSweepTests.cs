@@ -26,10 +26,13 @@ public sealed class SwrSweepTests : IDisposable
     public void Dispose() => _radio?.Disconnect();
 
     [Theory]
-    [InlineData(SwrSweepMethod.KeyPerPoint, 7)]
-    [InlineData(SwrSweepMethod.ContinuousTx, 1)]
-    public async Task SweepFindsTheResonanceAndRestoresTheRadio(SwrSweepMethod method, int keyDowns)
+    // The method goes by name: theory data of the program's own enums is not discovered now that
+    // the program is an executable.
+    [InlineData(nameof(SwrSweepMethod.KeyPerPoint), 7)]
+    [InlineData(nameof(SwrSweepMethod.ContinuousTx), 1)]
+    public async Task SweepFindsTheResonanceAndRestoresTheRadio(string methodName, int keyDowns)
     {
+        var method = Enum.Parse<SwrSweepMethod>(methodName);
         var (sweep, radio) = Connect();
         var reported = new ProgressLog<SwrPoint>();
 
