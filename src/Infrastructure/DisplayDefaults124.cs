@@ -13,24 +13,6 @@ public static class DisplayDefaults124
         "FT710Remote", "display-defaults-1.2.4.txt");
 
     /// <summary>True at most once per installation, and never on a Dev build.</summary>
-    public static bool TakeOneTimeSwitch(bool isDev, string? path = null)
-    {
-        if (isDev)
-            return false;
-        var marker = path ?? DefaultPath;
-        try
-        {
-            // Written before returning true, so a crash while applying still counts as done.
-            if (File.Exists(marker))
-                return false;
-            Directory.CreateDirectory(Path.GetDirectoryName(marker)!);
-            File.WriteAllText(marker, $"1.2.4 display defaults applied {UpdateService.CurrentVersion.ToString(3)} {DateTime.UtcNow:u}");
-            return true;
-        }
-        catch
-        {
-            // A marker that can't be checked or written means no switch, so it never repeats.
-            return false;
-        }
-    }
+    public static bool TakeOneTimeSwitch(bool isDev, string? path = null) =>
+        OneTimeSwitch.Take(isDev, path ?? DefaultPath, "1.2.4 display defaults");
 }
