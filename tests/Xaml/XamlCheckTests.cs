@@ -66,6 +66,14 @@ public sealed class XamlCheckTests
         Assert.Empty(looked.Where(key => !keys.Contains(key)));
     }
 
+    [Fact]
+    public void EachThemeDictionaryRedefinesOnlyKeysOfTheBaseLook()
+    {
+        var keys = Keys(XDocument.Load(Path.Combine(Src, "App.xaml"))).ToHashSet();
+        var themes = Directory.EnumerateFiles(Path.Combine(Src, "Themes"), "*.xaml").ToList();
+        Assert.Empty(themes.SelectMany(theme => Keys(XDocument.Load(theme))).Where(key => !keys.Contains(key)).Distinct());
+    }
+
     private static IEnumerable<string> SourceFiles(string pattern = "*.cs") => Directory
         .EnumerateFiles(Src, pattern, SearchOption.AllDirectories)
         .Where(path => !Path.GetRelativePath(Src, path).Split(Path.DirectorySeparatorChar).Contains("obj"));
