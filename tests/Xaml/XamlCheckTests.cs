@@ -32,10 +32,12 @@ public sealed class XamlCheckTests
         Assert.Empty(handlers.Where(h => !Regex.IsMatch(code, $@"\bvoid\s+{h}\s*\(")));
     }
 
-    [Fact]
-    public void TheMainWindowsBindingsFindTheirElementsAndViewModelMembers()
+    [Theory]
+    [InlineData("MainWindow.xaml")]
+    [InlineData("SetupWizard.xaml")]
+    public void BindingsToTheMainViewModelFindTheirElementsAndMembers(string layout)
     {
-        var doc = XDocument.Load(Path.Combine(Src, "MainWindow.xaml"));
+        var doc = XDocument.Load(Path.Combine(Src, layout));
         var names = doc.Descendants().Select(e => e.Attribute(X + "Name")?.Value).OfType<string>().ToHashSet();
         var elementNames = doc.Descendants().SelectMany(e => e.Attributes())
             .SelectMany(a => Regex.Matches(a.Value, @"ElementName=(\w+)")).Select(m => m.Groups[1].Value);
