@@ -32,10 +32,12 @@ public sealed class XamlCheckTests
         Assert.Empty(handlers.Where(h => !Regex.IsMatch(code, $@"\bvoid\s+{h}\s*\(")));
     }
 
-    [Fact]
-    public void TheMainWindowsBindingsFindTheirElementsAndViewModelMembers()
+    [Theory]
+    [InlineData("MainWindow.xaml")]
+    [InlineData("SetupWizard.xaml")]
+    public void BindingsToTheMainViewModelFindTheirElementsAndMembers(string layout)
     {
-        var doc = XDocument.Load(Path.Combine(Src, "MainWindow.xaml"));
+        var doc = XDocument.Load(Path.Combine(Src, layout));
         var names = doc.Descendants().Select(e => e.Attribute(X + "Name")?.Value).OfType<string>().ToHashSet();
         var elementNames = doc.Descendants().SelectMany(e => e.Attributes())
             .SelectMany(a => Regex.Matches(a.Value, @"ElementName=(\w+)")).Select(m => m.Groups[1].Value);
@@ -64,6 +66,14 @@ public sealed class XamlCheckTests
             .SelectMany(m => m.Groups.Values.Skip(1).Where(g => g.Success))
             .SelectMany(g => Regex.Matches(g.Value, @"\w+").Select(w => w.Value)).Distinct();
         Assert.Empty(looked.Where(key => !keys.Contains(key)));
+    }
+
+    [Fact]
+    public void EachThemeDictionaryRedefinesOnlyKeysOfTheBaseLook()
+    {
+        var keys = Keys(XDocument.Load(Path.Combine(Src, "App.xaml"))).ToHashSet();
+        var themes = Directory.EnumerateFiles(Path.Combine(Src, "Themes"), "*.xaml").ToList();
+        Assert.Empty(themes.SelectMany(theme => Keys(XDocument.Load(theme))).Where(key => !keys.Contains(key)).Distinct());
     }
 
     private static IEnumerable<string> SourceFiles(string pattern = "*.cs") => Directory
