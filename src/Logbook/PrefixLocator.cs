@@ -87,6 +87,7 @@ public static class PrefixLocator
         switch (match.Country)
         {
             case "United States":
+            case "United States of America":
                 return digit switch
                 {
                     '6' or '7' => (3, 6),

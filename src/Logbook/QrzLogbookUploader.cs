@@ -183,10 +183,10 @@ public sealed class QrzLogbookUploader
     /// True when the answer's REASON is QRZ's subscription refusal
     /// ("Logbook API currently only available to QRZ XML subscribers (or higher).").
     /// The wording has come and gone over QRZ's API history, so this matches on the stable
-    /// word in it, not the whole sentence.
+    /// stem of "subscribers"/"subscription" in it, not the whole sentence.
     /// </summary>
     internal static bool IsSubscriptionRefusal(string reason)
-        => reason.Contains("subscription", StringComparison.OrdinalIgnoreCase);
+        => reason.Contains("subscri", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Posts the form-encoded request (the API key always goes in the KEY field) and splits the

@@ -11,6 +11,8 @@ public sealed class PrefixLocatorTests
         Assert.Equal(("Japan", 25, 45), (japan.Country, japan.CqZone, japan.ItuZone));
         // Portable in another country: the country prefix wins.
         Assert.Equal("France", PrefixLocator.Locate("F/K0ABC")!.Country);
+        // A US call signed "/6" takes the 6-area zones, not its own prefix's.
+        Assert.Equal((3, 6), PrefixLocator.Zones("W1ABC/6"));
 
         var home = MaidenheadLocator.ToCoordinates("IO91wm")!.Value;
         Assert.Equal("IO91wm", MaidenheadLocator.FromCoordinates(home.Lat, home.Lon, 6));

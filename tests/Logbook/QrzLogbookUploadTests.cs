@@ -32,4 +32,9 @@ public sealed class QrzLogbookUploadTests : IDisposable
         Assert.StartsWith("QRZ didn't accept the Logbook API key (invalid api key)", refused.Message);
         Assert.Equal("QRZ refused the key: invalid api key", await Uploader(badKey).TestAsync(badKey));
     }
+
+    [Fact]
+    public void QrzsRefusalForAccountsWithoutTheXmlSubscriptionIsRecognised() =>
+        Assert.True(QrzLogbookUploader.IsSubscriptionRefusal(
+            "Logbook API currently only available to QRZ XML subscribers (or higher)."));
 }
