@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using FT710Remote.ViewModels;
 
 namespace FT710Remote.Tests.Xaml;
 
@@ -52,6 +53,33 @@ public sealed class XamlCheckTests
             .Where(m => m.Success && !Regex.IsMatch(m.Result("$_"), "ElementName|RelativeSource|Source="))
             .Select(m => m.Groups[1].Value).Distinct();
         Assert.Empty(paths.Where(p => !Regex.IsMatch(vm, $@"\bpublic\s[^;=(]*\b{p}\s*(\{{|=>)")));
+    }
+
+    /// <summary>
+    /// A command of the main view model, or of a view model it holds for the window, that no layout binds and no
+    /// code outside it uses (the window's menus, the main view model for the held ones) has lost its control.
+    /// </summary>
+    [Fact]
+    public void EveryCommandOfTheMainWindowsViewModelsHasAControl()
+    {
+        // Binding paths from the main view model; the WSPR page binds its own view model.
+        var bound = new[] { ("MainWindow.xaml", ""), ("SetupWizard.xaml", ""), ("Wspr/WsprView.xaml", "Wspr.") }
+            .SelectMany(v => Regex.Matches(File.ReadAllText(Path.Combine(Src, v.Item1)), @"\{Binding\s+(?:Path=)?(?:DataContext\.)?([\w.]+)")
+                .Select(m => v.Item2 + m.Groups[1].Value)).ToHashSet();
+        var code = SourceFiles().ToDictionary(path => path, File.ReadAllText);
+        string outsideMain = string.Concat(code.Where(f => !Path.GetFileName(f.Key).StartsWith("MainViewModel")).Select(f => f.Value));
+        string all = string.Concat(code.Values);
+        string[] held = ["Logbook", "Cluster", "RadioMenu", "RxRecorder", "SwrSweep", "Tune", "VoiceKeyer", "Wspr",
+            "CwContribution", "CwDecoder", "KeyboardCw"];
+        var unreached = Commands(typeof(MainViewModel), "")
+            .Concat(held.SelectMany(name => Commands(typeof(MainViewModel).GetProperty(name)!.PropertyType, name + ".")))
+            .Where(path => !bound.Contains(path) && !(path.Contains('.')
+                ? Regex.IsMatch(all, $@"\b{Regex.Escape(path)}\b") : Regex.IsMatch(outsideMain, $@"\.{path}\b")))
+            .ToList();
+        Assert.True(unreached.Count == 0, "No control: " + string.Join(", ", unreached));
+
+        static IEnumerable<string> Commands(Type type, string prefix) => type.GetProperties()
+            .Where(p => typeof(System.Windows.Input.ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
     }
 
     [Fact]
