@@ -107,12 +107,12 @@ public sealed class CwContributionUploader : IDisposable
             {
                 next = _items.Where(i => i.State == CwUploadState.Pending).MinBy(i => i.NextAttemptUtc);
                 wait = next is null ? Timeout.InfiniteTimeSpan : next.NextAttemptUtc - DateTime.UtcNow;
-                if (wait <= TimeSpan.Zero) { next!.State = CwUploadState.Uploading; Save(); }
+                if (next is not null && wait <= TimeSpan.Zero) { next.State = CwUploadState.Uploading; Save(); }
             }
             try
             {
-                // An enqueue or RetryAll wakes the wait early.
-                if (wait > TimeSpan.Zero) { await _wake.WaitAsync(wait, _stop.Token); continue; }
+                // An enqueue or RetryAll wakes the wait early; an empty queue waits for one.
+                if (next is null || wait > TimeSpan.Zero) { await _wake.WaitAsync(wait, _stop.Token); continue; }
             }
             catch (OperationCanceledException) { return; }
             ItemChanged?.Invoke(next!);

@@ -94,6 +94,21 @@ public sealed class CwContributionTests : IDisposable
         }
     }
 
+    [Fact]
+    public void UploaderOnAnEmptyQueueWaitsForTheNextRecording()
+    {
+        using var server = new CwUploadServer(0, Path.Combine(_folder, "received"));
+        using var uploader = new CwContributionUploader(Path.Combine(_folder, "queue"), server.Endpoint);
+        // Started with nothing queued, as the program starts it, and drained again after each send.
+        uploader.Start();
+        foreach (var name in new[] { "CW-1.wav", "CW-2.wav" })
+        {
+            var wave = Recording(name, new WaveFormat(8_000, 16, 1));
+            uploader.Enqueue(wave, wave + ".json");
+            Until(uploader, i => i.WavePath == wave && i.State == CwUploadState.Sent);
+        }
+    }
+
     private static CwContributionRadioSnapshot Radio(bool transmitting) =>
         new(true, transmitting, 7_030_000, "CW", 500, 5, 0, 0, 0, 600, "local");
 
