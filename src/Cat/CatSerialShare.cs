@@ -184,9 +184,9 @@ public sealed class CatSerialShare : IAsyncDisposable
         {
             // The entry is removed only if it is still this connection, so a newer connection
             // registered under the same name is left alone.
-            if (_ports.TryGetValue(port.Id, out var current) && ReferenceEquals(current, port))
+            if (_ports.TryGetValue(port.Name, out var current) && ReferenceEquals(current, port))
             {
-                _ports.TryRemove(port.Id, out _);
+                _ports.TryRemove(port.Name, out _);
                 port.Close();
                 RaiseStatusChanged();
             }

@@ -78,9 +78,10 @@ internal sealed class PtyPair : IDisposable
     private readonly Process _socat;
     private readonly string _folder;
 
-    public PtyPair()
+    /// <param name="folder">Where its two links are made; a pair made again there has the same names.</param>
+    public PtyPair(string? folder = null)
     {
-        _folder = Directory.CreateTempSubdirectory("pty").FullName;
+        _folder = Directory.CreateDirectory(folder ?? Directory.CreateTempSubdirectory("pty").FullName).FullName;
         Left = Path.Combine(_folder, "left");
         Right = Path.Combine(_folder, "right");
         _socat = Process.Start("socat", $"pty,raw,echo=0,link={Left} pty,raw,echo=0,link={Right}");

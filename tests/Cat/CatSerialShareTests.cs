@@ -26,4 +26,27 @@ public class CatSerialShareTests
         Assert.Equal("FA007074000;", program.Ask("FA;"));
         radio.Disconnect();
     }
+
+    [Fact]
+    public async Task APortThatVanishedIsOpenedAgainWhenItComesBack()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "pty-again-" + Guid.NewGuid().ToString("N"));
+        var radio = new RadioService();
+        radio.Connect(mock: true);
+        await using var share = new CatSerialShare(radio)
+        {
+            OpenPort = serial => { serial.DtrEnable = false; serial.RtsEnable = false; serial.Open(); },
+        };
+        using (var gone = new PtyPair(folder))
+            Assert.Empty(share.Start([gone.Left]));
+        // The pair is gone: its port is closed and let go.
+        Assert.True(SpinWait.SpinUntil(() => share.OpenPorts.Count == 0, 5000));
+
+        using var pty = new PtyPair(folder);
+        Assert.Empty(share.Start([pty.Left]));
+        using var program = CatLine.Serial(pty.Right);
+        Assert.Equal("ID0800;", program.Ask("ID;"));
+        await share.StopAsync();
+        radio.Disconnect();
+    }
 }
