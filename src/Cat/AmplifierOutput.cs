@@ -149,7 +149,7 @@ namespace FT710Remote.Cat
                 "ID" => kenwood ? "ID020;" : "ID0800;",
                 "IF" => kenwood
                     ? "IF" + _hz.ToString("D11") + "     +000000000" + (_tx ? 1 : 0) + KenwoodMode(_mode) + "0000000;"
-                    : "IF001" + _hz.ToString("D9") + "+000000" + CatCommands.ModeToCode.GetValueOrDefault(_mode, "2") + "0000000;",
+                    : "IF001" + _hz.ToString("D9") + "+000000" + CatCommands.ModeToCode.GetValueOrDefault(_mode, "2") + "00000;",
                 "MD" or "MD0" => kenwood
                     ? "MD" + KenwoodMode(_mode) + ";"
                     : "MD0" + CatCommands.ModeToCode.GetValueOrDefault(_mode, "2") + ";",

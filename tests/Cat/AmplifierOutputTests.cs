@@ -1,4 +1,5 @@
 using FT710Remote.Cat;
+using FT710Remote.OmniRig;
 using FT710Remote.Radio;
 using FT710Remote.ViewModels;
 
@@ -48,5 +49,21 @@ public class AmplifierOutputTests
         Assert.StartsWith("SENDING ON", amplifier.Status);
         radio.Disconnect();
         Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void TheYaesuIfAnswerIsTheFrameTheProgramsCatReadersTake()
+    {
+        var radio = new RadioService();
+        radio.Connect(mock: true);
+        using var amplifier = new AmplifierOutputViewModel(radio);
+        using var pty = new PtyPair();
+        using var device = CatLine.Serial(pty.Right);
+        amplifier.Settings = new AmplifierOutputSettings(true, pty.Left, 9600, AmplifierProtocol.Yaesu, 0x94, Repeat: false);
+        Assert.Equal("FA014195000;", device.Read());
+
+        var frame = device.Ask("IF;");
+        Assert.Equal(14_195_000, OmniRigBridge.Parse(new Dictionary<string, string> { ["IF"] = frame })?.Freq);
+        radio.Disconnect();
     }
 }
