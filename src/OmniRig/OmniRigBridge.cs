@@ -358,17 +358,17 @@ internal sealed class OmniRigBridge : IDisposable
 
         var vs = replies.TryGetValue("VS", out var VS) && VS.Length >= 4 && VS[2] == '1';
         var ft = replies.TryGetValue("FT", out var FT) && FT.Length >= 4 && FT[2] == '1';
-        // VS picks the receive VFO and FT the transmit VFO. For example, VS1 with FT0 gives VfoBB,
-        // and VS1 with FT1 gives VfoBA.
+        // VS picks the receive VFO and FT the transmit VFO. For example, VS1 with FT1 gives VfoBB,
+        // and VS1 with FT0 gives VfoBA.
         var vfo = (vs, ft) switch
         {
             (false, false) => RigParams.VfoAA,
             (false, true) => RigParams.VfoAB,
-            (true, false) => RigParams.VfoBB,
-            _ => RigParams.VfoBA,
+            (true, false) => RigParams.VfoBA,
+            _ => RigParams.VfoBB,
         };
-        // Split is inferred from the transmit VFO alone: FT1 is taken as split on.
-        var split = ft ? RigParams.SplitOn : RigParams.SplitOff;
+        // Split is on when the transmit VFO is not the receive VFO.
+        var split = vs != ft ? RigParams.SplitOn : RigParams.SplitOff;
         var tx = replies.TryGetValue("TX", out var TX) && TX.Length >= 4 && TX[2] != '0'
             ? RigParams.Tx : RigParams.Rx;
         var mode = replies.TryGetValue("MD", out var MD) && MD.Length >= 5 ? ModeFromCode(MD[3]) : RigParams.Unknown;

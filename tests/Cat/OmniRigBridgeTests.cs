@@ -26,4 +26,23 @@ public class OmniRigBridgeTests
         Assert.Equal(("CW", 7_074_000L), (radio.State.Mode, radio.State.VfoA));
         radio.Disconnect();
     }
+
+    [Fact]
+    public async Task TheBridgeReadsFtAsTheTransmitVfo()
+    {
+        var radio = new RadioService();
+        radio.Connect(mock: true);
+        radio.SetActiveVfo('b');
+        await using var server = new CatTcpServer(radio);
+        await server.StartAsync(CatLine.FreePort());
+        using var bridge = new OmniRigBridge(server.Port);
+        var rig = new OmniRigX(bridge).Rig1;
+
+        // VFO B receives and transmits: no split.
+        Assert.True(SpinWait.SpinUntil(() => rig.Status == RigStatus.Online && (rig.Vfo, rig.Split) == (RigParam.VfoBB, RigParam.SplitOff), 5000),
+            $"{rig.Vfo} {rig.Split}");
+        radio.SetSplit(true);
+        Assert.True(SpinWait.SpinUntil(() => (rig.Vfo, rig.Split) == (RigParam.VfoBA, RigParam.SplitOn), 5000), $"{rig.Vfo} {rig.Split}");
+        radio.Disconnect();
+    }
 }
