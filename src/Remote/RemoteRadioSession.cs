@@ -399,8 +399,10 @@ internal sealed class RemoteRadioSession : IRadioSession, IRemoteCwTextSender, I
                 if (Interlocked.CompareExchange(ref _leaseId, 0, lease) == lease)
                 {
                     _leaseHeartbeat = false;
+                    // The reason is read first: ending the transmit resets the microphone's status.
+                    var reason = MicrophoneStatus?.Invoke() ?? "unknown error";
                     EndTransmit?.Invoke();
-                    Notice("Could not start transmitting: " + (MicrophoneStatus?.Invoke() ?? "unknown error"));
+                    Notice("Could not start transmitting: " + reason);
                     StateChanged?.Invoke(State.Clone());
                 }
                 return;

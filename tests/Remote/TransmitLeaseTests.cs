@@ -31,6 +31,23 @@ public sealed class TransmitLeaseTests : IDisposable
     }
 
     [Fact]
+    public async Task ATransmitTheMicrophoneCantStartSaysWhy()
+    {
+        await using var pair = await DirectPair.StartAsync(_folder);
+        await using var media = new RemoteMediaSession(pair.Client, pair.Options, null);
+        // Joined as the main view model joins them.
+        pair.Client.PrepareTransmitAsync = media.PrimeTransmitAsync;
+        pair.Client.EndTransmit = media.StopTransmit;
+        pair.Client.MicrophoneStatus = () => media.MicrophoneStatus;
+
+        // Here there is no sound device to open.
+        pair.Client.SetPtt(true);
+        string? notice = null;
+        Assert.True(SpinWait.SpinUntil(() => (notice = pair.Client.State.LastError)?.StartsWith("Could not start") == true, RemoteStation.Wait));
+        Assert.StartsWith("Could not start transmitting: microphone unavailable: ", notice);
+    }
+
+    [Fact]
     public void ALeaseEndsWithoutHeartbeatsAndAtTheStationsLimit()
     {
         RemoteTransmitLimitSetting.SettingsPath = Path.Combine(_folder, "remote-transmit-limit.json");
