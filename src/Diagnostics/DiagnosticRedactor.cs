@@ -24,15 +24,16 @@ public static class DiagnosticRedactor
 
     /// <summary>
     /// The profile folder goes first, so a path reads "%USERPROFILE%\..." rather than with the
-    /// user's name cut out of it. Names shorter than three letters are left alone: they would
-    /// match inside ordinary words.
+    /// user's name cut out of it; in JSON its backslashes are doubled. Names shorter than three
+    /// letters are left alone: they would match inside ordinary words.
     /// </summary>
     public static string Redact(string text)
     {
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (profile.Length > 3)
         {
-            text = text.Replace(profile, "%USERPROFILE%", StringComparison.OrdinalIgnoreCase);
+            text = text.Replace(profile, "%USERPROFILE%", StringComparison.OrdinalIgnoreCase)
+                .Replace(profile.Replace(@"\", @"\\"), "%USERPROFILE%", StringComparison.OrdinalIgnoreCase);
         }
         if (Environment.UserName.Length >= 3)
         {

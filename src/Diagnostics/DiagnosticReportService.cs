@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
 using FT710Remote.Infrastructure;
@@ -17,7 +18,8 @@ namespace FT710Remote.Diagnostics;
 /// </summary>
 public sealed class DiagnosticReportService
 {
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    // Letters and punctuation are written as they are, so redaction finds names in the text written.
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private static readonly IDiagnosticCollector[] Collectors = [new CatShareTimingDiagnosticCollector()];
 
@@ -82,6 +84,9 @@ public sealed class DiagnosticReportService
             OpenRadioRxId = DiagnosticRedactor.HashIdentifier(snapshot.Audio.OpenRadioRxId),
             OpenRadioTxId = DiagnosticRedactor.HashIdentifier(snapshot.Audio.OpenRadioTxId),
             ValidatedRadioContainerId = DiagnosticRedactor.HashIdentifier(snapshot.Audio.ValidatedRadioContainerId),
+            // The audio bridge notes an endpoint as "name | id".
+            RecentEvents = snapshot.Audio.RecentEvents.Select(e => e.LastIndexOf(" | ", StringComparison.Ordinal) is var bar and >= 0
+                ? e[..(bar + 3)] + DiagnosticRedactor.HashIdentifier(e[(bar + 3)..]) : e).ToArray(),
         };
         yield return JsonSection("RADIO", "radio.json", snapshot.Radio);
         yield return JsonSection("AUDIO", "audio.json", audio);
