@@ -45,8 +45,9 @@ public sealed class RelayRemoteTests : IDisposable
         Assert.Equal("CW", station.Radio.State.Mode);
 
         await control.DisposeAsync();
-        Assert.True(SpinWait.SpinUntil(() => !station.Service.IsPaired, RemoteStation.Wait));
-        Assert.Equal("Remote disconnected", station.Service.Status);
+        // The station drops the pairing first and then says why.
+        Assert.True(SpinWait.SpinUntil(() => !station.Service.IsPaired && station.Service.Status == "Remote disconnected",
+            RemoteStation.Wait), station.Service.Status);
     }
 
     [Fact]
