@@ -124,12 +124,14 @@ public sealed class CwKeyboardViewModel : INotifyPropertyChanged, IDisposable
         Status = "SENDING";
         var (wpm, tone, pitch, volume) = (_wpm, SidetoneEnabled, SidetonePitchHz, SidetoneVolume);
         var ptt = _keying?.UseRtsForCwPtt == true;
-        // Each element ends on a schedule kept from the start of the text, so waits that wake late
-        // don't add up; the waits block the sending thread, so a busy thread pool can't stretch them.
-        var clock = Stopwatch.StartNew();
+        // Each element ends on a schedule kept from the moment the first element is keyed (the PTT
+        // lead is timed on its own), so start-up doesn't shorten it and waits that wake late don't
+        // add up; the waits block the sending thread, so a busy thread pool can't stretch them.
+        var clock = new Stopwatch();
         var due = TimeSpan.Zero;
         Task Wait(TimeSpan length, CancellationToken token)
         {
+            if (!clock.IsRunning) clock.Start();
             due += length;
             var wait = due - clock.Elapsed;
             if (wait > TimeSpan.Zero && token.WaitHandle.WaitOne(wait)) token.ThrowIfCancellationRequested();
@@ -153,6 +155,7 @@ public sealed class CwKeyboardViewModel : INotifyPropertyChanged, IDisposable
                 {
                     _radio.SetComputerCwPtt(true);
                     Wait(TimeSpan.FromMilliseconds(PttLeadMs), cancel.Token);
+                    (due, clock) = (TimeSpan.Zero, new Stopwatch());
                 }
                 transmitter.SendAsync(text, wpm, tone, pitch, volume, cancel.Token).GetAwaiter().GetResult();
             }, cancel.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);

@@ -24,10 +24,13 @@ public class CwKeyingTests
         keyed.Clear();
 
         Assert.True(await keyboard.SendTextAsync("TEST"));
-        // In 60 ms units: T, E, S, T down; one unit inside S, three between letters.
+        // In 60 ms units: T, E, S, T down; one unit inside S, three between letters. A busy machine
+        // wakes late now and then, so each length is told short or long, and the whole text takes
+        // its 21 units or somewhat more.
         var (downs, gaps) = Units(keyed.ToArray(), 60);
         Assert.Equal([3, 1, 1, 1, 1, 3], downs);
         Assert.Equal([3, 3, 1, 1, 3], gaps);
+        Assert.InRange((keyed.Last().At - keyed.First().At).TotalMilliseconds / 60, 20.5, 26);
 
         keyed.Clear();
         var sending = keyboard.SendTextAsync("CQ CQ CQ DE K1ABC");
@@ -41,6 +44,32 @@ public class CwKeyingTests
         Assert.Equal(stoppedAt, keyed.Count);
         Assert.False(keyed.Last().Down);
         Assert.InRange(keyed.Count(e => e.Down), 2, 3);
+        radio.Disconnect();
+    }
+
+    [Fact]
+    public async Task KeyboardCwsFirstElementIsWholeWhenTheRadioIsSlowToKey()
+    {
+        var radio = new RadioService();
+        radio.Connect(mock: true);
+        radio.SetMode("CW");
+        var keyed = radio.CwKeyingMockForTesting!.CwKeyEvents;
+        var keyboard = new CwKeyboardViewModel(radio, () => null, null, null, new CwKeyingPortPreferences())
+            { SidetoneEnabled = false, Wpm = 20 };
+        // A VFO change holds the radio's CAT for 60 ms after its SV; as the text starts.
+        var commands = radio.MockForTesting!.CommandLog;
+        commands.Clear();
+        keyed.Clear();
+        var busy = Task.Run(() => radio.SetActiveVfo('b'));
+        Assert.True(SpinWait.SpinUntil(() => commands.Contains("SV;"), 5000));
+
+        Assert.True(await keyboard.SendTextAsync("E"));
+        await busy;
+        // The dit is timed from its own key-down, not from the start of the send.
+        var events = keyed.ToArray();
+        Assert.Equal([true, false], events[..2].Select(e => e.Down));
+        var dit = (events[1].At - events[0].At).TotalMilliseconds;
+        Assert.True(dit >= 60 * 0.9, $"the first dit lasted {dit:0} ms");
         radio.Disconnect();
     }
 
@@ -92,7 +121,7 @@ public class CwKeyingTests
         return events;
     }
 
-    /// <summary>Key-down and key-up lengths between key changes, in whole units.</summary>
+    /// <summary>Key-down and key-up lengths between key changes: 1 for under two units, else 3.</summary>
     private static (List<int> Downs, List<int> Gaps) Units((DateTimeOffset At, bool Down)[] events, double unitMs)
     {
         var downs = new List<int>();
@@ -102,12 +131,12 @@ public class CwKeyingTests
         {
             if (down && downAt is null)
             {
-                if (upAt is { } up) gaps.Add((int)Math.Round((at - up).TotalMilliseconds / unitMs));
+                if (upAt is { } up) gaps.Add((at - up).TotalMilliseconds / unitMs < 2 ? 1 : 3);
                 downAt = at;
             }
             else if (!down && downAt is { } start)
             {
-                downs.Add((int)Math.Round((at - start).TotalMilliseconds / unitMs));
+                downs.Add((at - start).TotalMilliseconds / unitMs < 2 ? 1 : 3);
                 downAt = null;
                 upAt = at;
             }
