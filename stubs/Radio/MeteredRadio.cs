@@ -1,7 +1,8 @@
-// Stands in for the radio's transmit meters (CAT RM5 power output, RM6 SWR), which the simulated
-// radio Cat/MockTransport does not answer. It wraps a MockTransport: while that radio transmits,
-// RM5 gives the power set by PC and RM6 the SWR of an antenna resonant at one frequency with a
-// given 2:1 bandwidth, read at the active VFO's frequency. Everything else goes to the MockTransport.
+// Stands in for the radio's transmit meters (CAT RM4 ALC, RM5 power output, RM6 SWR), which the
+// simulated radio Cat/MockTransport does not answer. It wraps a MockTransport: while that radio
+// transmits, RM5 gives the power set by PC, RM4 the ALC that holds a full-drive carrier down to that
+// power (none at 100 W), and RM6 the SWR of an antenna resonant at one frequency with a given 2:1
+// bandwidth, read at the active VFO's frequency. Everything else goes to the MockTransport.
 using FT710Remote.Cat;
 
 namespace FT710Remote.Stubs.Radio;
@@ -37,11 +38,12 @@ internal sealed class MeteredRadio : ITransport
     public string Command(string cmd, bool expectReply = true, int timeoutMs = 600)
     {
         var body = cmd.TrimEnd(';');
-        if (body is not ("RM5" or "RM6")) return Radio.Command(cmd, expectReply, timeoutMs);
+        if (body is not ("RM4" or "RM5" or "RM6")) return Radio.Command(cmd, expectReply, timeoutMs);
 
         var transmitting = Radio.Command("TX;") is "TX1;" or "TX2;";
         var raw = !transmitting ? 0
             : body == "RM5" ? ToRaw(PowerScale, int.Parse(Radio.Command("PC;")[2..5]))
+            : body == "RM4" ? (int)Math.Round(255 * (1 - int.Parse(Radio.Command("PC;")[2..5]) / 100.0))
             : ToRaw(SwrScale, Swr(ActiveFrequency()));
         return $"{body}{raw:D3};";
     }

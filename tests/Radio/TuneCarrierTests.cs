@@ -55,6 +55,17 @@ public sealed class TuneCarrierTests : IDisposable
     }
 
     [Fact]
+    public void WhileTransmittingThePollReadsPowerAlcAndSwr()
+    {
+        var (service, _) = Connect(14_195_000);
+
+        service.SetPtt(true);
+        // The meters are read in turn, power, ALC, SWR; the SWR meter fills only past the ALC.
+        Assert.True(SpinWait.SpinUntil(() => service.State is { PoMeter: not null, AlcMeter: not null, SwrMeter: not null }, 5000));
+        service.SetPtt(false);
+    }
+
+    [Fact]
     public async Task HighSwrStopsTheCarrier()
     {
         var (service, radio) = Connect(7_100_000);
