@@ -1,4 +1,4 @@
-// Stands in for the CW contribution upload endpoint (BRALEBEX), whose address the program does not
+// Stands in for the CW contribution upload endpoint, whose address the program does not
 // name: an HTTP POST to /cw/recordings on 127.0.0.1 of a multipart form with a "metadata" part
 // (the contribution's JSON sidecar, schema 710console-cw-contrib/1) and an "audio" part
 // (audio.wav, audio/wav, a RIFF WAVE file of at most 20 MiB). Each accepted upload is stored in
