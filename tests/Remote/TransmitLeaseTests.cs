@@ -22,8 +22,8 @@ public sealed class TransmitLeaseTests : IDisposable
         Assert.True(SpinWait.SpinUntil(() => station.Service.PttLeaseActive && station.Radio.State.Tuner == 3, RemoteStation.Wait));
         Assert.Contains("AC003;", station.Cat.CommandLog);
         // Longer than a lease lives without heartbeats: the client's keep it.
-        Thread.Sleep(TransmitLeaseManager.HeartbeatTimeout * 1.5);
-        Assert.True(station.Service.PttLeaseActive);
+        await Task.Delay(TransmitLeaseManager.HeartbeatTimeout * 1.5);
+        Assert.True(station.Service.PttLeaseActive, pair.Client.State.LastError);
 
         pair.Client.SetPtt(false);
         Assert.True(SpinWait.SpinUntil(() => !station.Service.PttLeaseActive &&
