@@ -351,9 +351,15 @@ namespace FT710Remote.Cat
             try { _transport.Dispose(); }
             finally
             {
+                // Callers still queued each take the gate, fail and pass it on, so the gate and
+                // the priority event stay undisposed while any of them waits.
+                var noWaiters = Volatile.Read(ref _waitingTransactions) == 0;
                 _transactionGate.Release();
-                _transactionGate.Dispose();
-                _priorityIdle.Dispose();
+                if (noWaiters)
+                {
+                    _transactionGate.Dispose();
+                    _priorityIdle.Dispose();
+                }
             }
         }
     }
