@@ -132,6 +132,8 @@ public sealed class RigctlTcpServer : IAsyncDisposable
             // placeholder completed task of a registered client.
             client.Completion = RunClientAsync(client, token);
             _clients[id] = client;
+            // A client whose loop already closed it may have run its cleanup before being added.
+            if (client.Token.IsCancellationRequested) _clients.TryRemove(id, out _);
             PublishLifecycle(id, ClientConnectedStage, "accepted on 127.0.0.1; awaiting commands");
             Changed();
         }
