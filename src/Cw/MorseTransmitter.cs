@@ -44,11 +44,17 @@ public sealed class MorseTransmitter
         }
         finally
         {
-            _sidetone.SetTone(false);
-            _sidetone.Stop();
-            // Keyed up last, after the tone stops, even when cancellation or a fault ends the
-            // loop.
-            _setKey(false);
+            try
+            {
+                _sidetone.SetTone(false);
+                _sidetone.Stop();
+            }
+            finally
+            {
+                // Keyed up last, after the tone stops, even when cancellation or a fault ends the
+                // loop or the tone cleanup.
+                _setKey(false);
+            }
         }
     }
 }

@@ -102,6 +102,25 @@ public class CwKeyingTests
     }
 
     [Fact]
+    public async Task TheKeyGoesUpEvenWhenTheSidetoneFailsToStop()
+    {
+        var keyed = new List<bool>();
+        var transmitter = new MorseTransmitter(keyed.Add, new LostSpeaker(), (_, _) => Task.CompletedTask);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => transmitter.SendAsync("E", 20, true, 600, 0.5f, CancellationToken.None));
+        Assert.Equal([true, false], keyed);
+    }
+
+    /// <summary>A sidetone whose speaker went away while it sounded.</summary>
+    private sealed class LostSpeaker : ICwSidetone
+    {
+        public void Start(int pitchHz, float volume) { }
+        public void SetTone(bool on) { }
+        public void Stop() => throw new InvalidOperationException("The speaker was removed.");
+        public void Dispose() { }
+    }
+
+    [Fact]
     public void StraightKeyFollowsThePaddleContact()
     {
         var events = Keyer(PaddleMode.Straight, (10, true, false), (95, false, false), (130, false, true), (170, false, false));
