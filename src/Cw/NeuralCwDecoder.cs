@@ -626,14 +626,19 @@ public sealed class NeuralCwDecoder : IDisposable
         frames -= frames % 2;
         if (frames < 4) return new Piece(Array.Empty<float>(), 0, 0);
         InferenceSession? session;
-        lock (_sessionLock) session = _session;
-        if (session is null) return new Piece(Array.Empty<float>(), 0, 0);
         var input = new DenseTensor<float>(features.AsMemory(0, frames * 39),
                                            new[] { 1, 1, frames, 39 });
-        using var results = session.Run(new[]
+        IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results;
+        lock (_sessionLock)
         {
-            NamedOnnxValue.CreateFromTensor("features", input)
-        });
+            session = _session;
+            if (session is null) return new Piece(Array.Empty<float>(), 0, 0);
+            results = session.Run(new[]
+            {
+                NamedOnnxValue.CreateFromTensor("features", input)
+            });
+        }
+        using var ownedResults = results;
         var output = results.First(r => r.Name == "log_probs").AsTensor<float>();
         int sampleCount = output.Dimensions[1];
         int width = output.Dimensions[2];
