@@ -742,7 +742,7 @@ public sealed class CwDecoder
 
         var median = candidates.Select(p => p.Power).OrderBy(p => p).ElementAt(candidates.Count / 2);
         // A best probe under 15 times the median probe is not a clear tone.
-        if (best.Power < median * 15)
+        if (best.Power <= 0 || best.Power < median * 15)
         {
             // No clear tone for a long while: go back to the set pitch.
             if (++_lockMisses == 40 && _trackHz != 0)

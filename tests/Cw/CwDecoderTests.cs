@@ -62,6 +62,14 @@ public sealed class CwDecoderTests : IDisposable
     }
 
     [Fact]
+    public void DigitalSilenceFindsNoToneToLockOnto()
+    {
+        var decoder = new CwDecoder();
+        decoder.Process(new float[48_000 * 3]);
+        Assert.Equal(CwPitchLock.NoSignal, decoder.PitchLock);
+    }
+
+    [Fact]
     public void SpeedIsEstimatedFromTheShortMarks()
     {
         var speed = new CwSpeedEstimate();
