@@ -38,6 +38,6 @@ public sealed class AppFontExtension : MarkupExtension
         lock (Families)
             return Families.TryGetValue(family, out var cached)
                 ? cached
-                : Families[family] = new FontFamily(FontsFolder, family);
+                : Families[family] = new FontFamily(FontsFolder, family.Contains('#') ? family : "./#" + family);
     }
 }
