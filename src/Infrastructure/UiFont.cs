@@ -209,6 +209,8 @@ public static class UiTypography
         }
         // Excluded elements never seen before are left untouched and not recorded.
         if (excluded) { return; }
+        // An inherited size already carries the ancestor's scaling, so it is left to inheritance.
+        if (DependencyPropertyHelper.GetValueSource(element, TextElement.FontSizeProperty).BaseValueSource == BaseValueSource.Inherited) { return; }
         var value = (double)element.GetValue(TextElement.FontSizeProperty);
         if (!double.IsFinite(value) || value <= 0) { return; }
         BaseSizes.Add(element, new BaseSize(value));
