@@ -256,11 +256,12 @@ namespace FT710Remote
                 // Each guard leaves the key to other handlers: already handled, not CW, option
                 // off, outside F1–F12, any modifier held, or the key is, or is being captured as,
                 // the PTT key.
+                var fKey = RealKey(e);
                 if (e.Handled || !Vm.CwModeActive || !Vm.FunctionKeysSendCwMemories
-                    || e.Key is < Key.F1 or > Key.F12 || Keyboard.Modifiers != ModifierKeys.None
-                    || _capturingPttKey || PttKey.Matches(e.Key)) return;
+                    || fKey is < Key.F1 or > Key.F12 || Keyboard.Modifiers != ModifierKeys.None
+                    || _capturingPttKey || PttKey.Matches(fKey)) return;
                 // F1 maps to memory 0 and F12 to memory 11.
-                Vm.PlayPcCwMemoryKey(e.Key - Key.F1);
+                Vm.PlayPcCwMemoryKey(fKey - Key.F1);
                 e.Handled = true;
             };
             // F1 opens the user guide unless already handled or used as the PTT key.
