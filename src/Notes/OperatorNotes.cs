@@ -36,6 +36,9 @@ public sealed class OperatorNotes : INotifyPropertyChanged
     // with a blank file would make the loss permanent. The file is left exactly as it was, and
     // the status says why nothing is being saved.
     private readonly bool _loadFailed;
+    private const string LoadFailedStatus =
+        "Saved notes could not be read, so they are left untouched and new notes " +
+        "are not being saved. Use Copy to Clipboard to keep anything important.";
 
     public OperatorNotes(string? path = null)
     {
@@ -49,8 +52,7 @@ public sealed class OperatorNotes : INotifyPropertyChanged
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
             _loadFailed = true;
-            _status = "Saved notes could not be read, so they are left untouched and new notes " +
-                      "are not being saved. Use Copy to Clipboard to keep anything important.";
+            _status = LoadFailedStatus;
         }
     }
 
@@ -68,7 +70,7 @@ public sealed class OperatorNotes : INotifyPropertyChanged
             _dirty = true;
             // A status left over from copying is for an older text; showing it against a new one
             // would misstate what is on screen.
-            if (_transientStatus) { _transientStatus = false; Status = ""; }
+            if (_transientStatus) { _transientStatus = false; Status = _loadFailed ? LoadFailedStatus : ""; }
             // Property change first, then Edited, so the view has the new text before the debounce
             // restarts.
             Changed(nameof(Text));
