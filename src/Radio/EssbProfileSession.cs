@@ -308,13 +308,13 @@ internal sealed class EssbProfileSession
             writes++;
             procSwitchWritten = true;
         }
-        // PROC LEVEL is written only when the target has PROC on, and then
-        // whenever the switch was just written or the level disagrees.
-        if (fields.HasFlag(EssbFields.ProcLevel) && target.Processor != 0)
+        // PROC LEVEL is written whenever the level disagrees, and also when the
+        // target has PROC on and the switch was just written.
+        if (fields.HasFlag(EssbFields.ProcLevel))
         {
-            // After the switch is written, the level is sent even when it already matches, so the
-            // level lands after the switch.
-            if (procSwitchWritten || current.ProcLevel != target.ProcLevel)
+            // After the switch is written on, the level is sent even when it already matches, so
+            // the level lands after the switch.
+            if ((procSwitchWritten && target.Processor != 0) || current.ProcLevel != target.ProcLevel)
             {
                 _radio.SetControl("proc_level", target.ProcLevel);
                 writes++;

@@ -167,6 +167,17 @@ public sealed class TxAudioProfileTests : IDisposable
     }
 
     [Fact]
+    public void EssbRestoresTheProcLevelOfAProcThatWasOff()
+    {
+        _radio.SetControl("processor", 0);
+        var essb = new EssbProfileSession(_radio, FileIn("essb-originals.json"), settle: _ => { });
+
+        Assert.Equal(EssbOutcome.Applied, essb.Apply(EssbPreset.RadioOnly).Outcome);
+        Assert.Equal(EssbOutcome.Restored, essb.Restore("switched off").Outcome);
+        Assert.Equal((0, 12), (_radio.ReadControlValue("processor"), _radio.ReadControlValue("proc_level")));
+    }
+
+    [Fact]
     public void EssbFallsBackTo3050HzWhenTheRadioRefusesTheWideFilter()
     {
         _simulated.StoredTxBpf = 2;
