@@ -83,7 +83,7 @@ public sealed class LogStore
         {
             // Characters outside printable ASCII become spaces so the declared length, counted in
             // chars, matches the value written.
-            value = new string(value.Select(ch => ch is >= ' ' and <= '~' ? ch : ' ').ToArray());
+            value = new string((value ?? "").Select(ch => ch is >= ' ' and <= '~' ? ch : ' ').ToArray());
             return $"<{name}:{value.Length}>{value}";
         }
         var mode = q.Mode switch
@@ -98,7 +98,7 @@ public sealed class LogStore
         // application field, which import reads first.
         if (!mode.StartsWith("DATA")) sb.Append(Field("MODE", mode)); else sb.Append(Field("APP_FT710REMOTE_RADIO_MODE", q.Mode));
         if (q.Mode is "USB" or "LSB") sb.Append(Field("SUBMODE", q.Mode));
-        if (q.Notes.Length > 0) sb.Append(Field("COMMENT", q.Notes));
+        if (q.Notes is { Length: > 0 }) sb.Append(Field("COMMENT", q.Notes));
         if (q.Name is { Length: > 0 }) sb.Append(Field("NAME", q.Name));
         if (q.Qth is { Length: > 0 }) sb.Append(Field("QTH", q.Qth));
         if (q.Country is { Length: > 0 }) sb.Append(Field("COUNTRY", q.Country));

@@ -74,6 +74,8 @@ public sealed class LogStoreTests : IDisposable
         Assert.Equal((qso.Call, qso.Utc, qso.FrequencyHz, qso.Mode, "Taro"), (parsed.Entries[0].Call, parsed.Entries[0].Utc, parsed.Entries[0].FrequencyHz, parsed.Entries[0].Mode, parsed.Entries[0].Name));
         // The same call, minute and band counts as already logged, whatever the seconds.
         Assert.Equal(LogStore.DuplicateKey(qso), LogStore.DuplicateKey(parsed.Entries[0] with { Utc = At.AddSeconds(30) }));
+        // A contact reloaded without its optional reports and notes still exports.
+        Assert.Contains("<RST_SENT:0><RST_RCVD:0>", LogStore.AdifRecord(qso with { Sent = null, Received = null, Notes = null }));
 
         var latin1 = Path.Combine(_folder, "latin1.adi");
         File.WriteAllBytes(latin1, Encoding.Latin1.GetBytes("<CALL:5>DL1AB<QSO_DATE:8>20250314<TIME_ON:4>1230<FREQ:5>7.020<MODE:2>CW<NAME:6>Jürgen<EOR>"));
