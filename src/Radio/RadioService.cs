@@ -2859,6 +2859,7 @@ public sealed class RadioService : IRadioSession, IExternalCatEndpoint
     {
         _nextTxMeterPollTicks = _nextTxStatusPollTicks = 0;
         _nextPowerPollTicks = 0;
+        _nextNoiseReductionPollTicks = _nextCwPollTicks = 0;
         _servicingTxMeters = false;
         _pollCts = new CancellationTokenSource();
         var token = _pollCts.Token;
