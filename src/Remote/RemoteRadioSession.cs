@@ -162,7 +162,7 @@ internal sealed class RemoteRadioSession : IRadioSession, IRemoteCwTextSender, I
                 // report playback.
                 if (!result.Success && pending != 0 && message.Id == pending) Interlocked.CompareExchange(ref _cwPlayPending, 0, pending);
                 var textPending = Interlocked.Read(ref _cwTextPending);
-                if (textPending != 0 && message.Id == textPending) Interlocked.CompareExchange(ref _cwTextPending, 0, textPending);
+                if (!result.Success && textPending != 0 && message.Id == textPending) Interlocked.CompareExchange(ref _cwTextPending, 0, textPending);
                 if (!result.Success) Notice(result.Error ?? "The station rejected a remote command");
                 StateChanged?.Invoke(State.Clone());
                 // Runs after the notice and state event, so a callback sees the error already in
@@ -488,7 +488,7 @@ internal sealed class RemoteRadioSession : IRadioSession, IRemoteCwTextSender, I
             // out with a safety margin past the expected length.
             var limit = DateTime.UtcNow + expected + TimeSpan.FromSeconds(15);
             // A disconnect ends the loop, and the method then returns false.
-            while (State.CwTextActive && State.Connected)
+            while (CwTextActive && State.Connected)
             {
                 if (DateTime.UtcNow > limit)
                 {
