@@ -247,7 +247,7 @@ public sealed class AudioDisplay : Windows.FrameworkElement
         var muted = (Media.Brush)(TryFindResource("Muted") ?? Media.Brushes.Gray);
 
         int got = Source?.ReadLatest(_samples, _fft.Length) ?? 0;
-        double range = Math.Min(RangeHz, got > 0 ? got / 2d : RangeHz);
+        double range = Math.Min(RangeHz, got > 0 ? (Source?.SampleRate ?? 48_000) / 2d : RangeHz);
 
         Text(dc, "AF-FFT", new Windows.Point(8, 5), amber);
         Text(dc, "dBFS", new Windows.Point(Math.Max(8, ActualWidth - 52), 5), muted);
@@ -305,7 +305,7 @@ public sealed class AudioDisplay : Windows.FrameworkElement
             : Math.Clamp((spectrumStamp - _barStamp) / (double)Stopwatch.Frequency, .002, .1);
         bool spectrumReset = _barStamp == 0;
         _barStamp = spectrumStamp;
-        double binsPerColumn = range * _fft.Length / got / columns;
+        double binsPerColumn = range * _fft.Length / (Source?.SampleRate ?? 48_000) / columns;
         for (int i = 0; i < columns; i++)
         {
             double magnitude = AfSpectrumDisplayMath.ColumnMagnitude(_powers, i * binsPerColumn, (i + 1) * binsPerColumn);
