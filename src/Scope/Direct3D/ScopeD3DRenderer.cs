@@ -636,6 +636,10 @@ public sealed class ScopeD3DRenderer : IDisposable
         if (!layered)
         {
             _layerActive = false;
+            // The crash calm decays here too, with the same step limits as the layered path.
+            float calmDt = _layerLastNow > 0f ? Math.Clamp(now - _layerLastNow, 0.002f, MountainSeconds) : 1f / 60f;
+            _layerLastNow = now;
+            _crashCalm *= MathF.Exp(-calmDt / CrashCalmSeconds); if (_crashCalm < 1e-3f) _crashCalm = 0;
             // Clears the layered bindings so the textures the layered renderer wrote are no longer
             // bound as inputs.
             if (_layerReady) _context.PSUnsetShaderResources(0, 9);
