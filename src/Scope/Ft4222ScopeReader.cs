@@ -305,9 +305,9 @@ public sealed class Ft4222ScopeReader : IScopeReader, IDisposable
 
     private void RecoverSpi()
     {
-        // This does nothing once Stop() has begun or the handle is gone. It runs only on the
+        // This does nothing once Stop() has begun. It runs only on the
         // reader thread.
-        if (!_run || _handle == IntPtr.Zero) return;
+        if (!_run) return;
         try
         {
             _recoveryAttempts++;
