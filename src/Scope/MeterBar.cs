@@ -107,7 +107,7 @@ public sealed class MeterBar : FrameworkElement
             Brush brush = x <= filled01 ? (x >= RedStart ? Red : Blue) : Off;
             // The half-dip inset on each side leaves a 1-dip dark gap between neighbouring
             // segments.
-            dc.DrawRectangle(brush, null, new Rect(i * cell + 0.5, 0.5, cell - 1, barDip - 1));
+            dc.DrawRectangle(brush, null, new Rect(i * cell + 0.5, 0.5, Math.Max(0, cell - 1), barDip - 1));
         }
 
         // Tick labels along the bar's bottom, nudged to keep inside it.
