@@ -517,15 +517,15 @@ internal sealed class MeterPalette
 
             // --- GPU meters ---------------------------------------------
             GpuAccent = (index == 2 || index == 3) ? (0f, 0.68f, 0.95f)
-                : mono ? (0.18f, 0.88f, 0.91f) : matrix ? (0.17f, 0.94f, 0.49f) : (0f, 0.85f, 0.92f),
+                : mono ? (0.18f, 0.88f, 0.91f) : matrix ? (grey ? ToGpu(GreyAccent) : (0.17f, 0.94f, 0.49f)) : (0f, 0.85f, 0.92f),
             GpuSignalNeedle = mono ? (MonoAccent.R / 255f, MonoAccent.G / 255f, MonoAccent.B / 255f)
                 : matrix ? ((grey ? GreyAccent : MatrixAccent).R / 255f, (grey ? GreyAccent : MatrixAccent).G / 255f, (grey ? GreyAccent : MatrixAccent).B / 255f)
                 : (1f, 0.19f, 0.19f),
-            GpuNeedle = matrix ? (0.17f, 0.94f, 0.49f) : (1f, 0.19f, 0.19f),
-            GpuArcAccent = matrix ? (0.17f, 0.94f, 0.49f) : (0.1f, 0.68f, 0.94f),
-            GpuCritical = matrix ? (0.29f, 0.95f, 0.64f) : (1f, 0.125f, 0.125f),
-            GpuWarning = matrix ? (0.29f, 0.95f, 0.64f) : (0.88f, 0.65f, 0.25f),
-            GpuHot = matrix ? (0.29f, 0.95f, 0.64f) : (1f, 0.34f, 0.2f),
+            GpuNeedle = matrix ? (grey ? ToGpu(GreyAccent) : (0.17f, 0.94f, 0.49f)) : (1f, 0.19f, 0.19f),
+            GpuArcAccent = matrix ? (grey ? ToGpu(GreyAccent) : (0.17f, 0.94f, 0.49f)) : (0.1f, 0.68f, 0.94f),
+            GpuCritical = matrix ? (grey ? ToGpu(Grey(Color.FromRgb(0x4B, 0xF3, 0xA4))) : (0.29f, 0.95f, 0.64f)) : (1f, 0.125f, 0.125f),
+            GpuWarning = matrix ? (grey ? ToGpu(Grey(Color.FromRgb(0x4B, 0xF3, 0xA4))) : (0.29f, 0.95f, 0.64f)) : (0.88f, 0.65f, 0.25f),
+            GpuHot = matrix ? (grey ? ToGpu(Grey(Color.FromRgb(0x4B, 0xF3, 0xA4))) : (0.29f, 0.95f, 0.64f)) : (1f, 0.34f, 0.2f),
         };
     }
 
