@@ -291,7 +291,7 @@ public sealed class ReceiveFilterDisplay : FrameworkElement
         // 2.5 px.
         var bezel = new Rect(0.5, 0.5, width - 1, height - 1);
         var recess = new Rect(2.5, 2.5, width - 5, height - 5);
-        var face = new Rect(5.5, 5.5, width - 11, height - 11);
+        var face = new Rect(5.5, 5.5, Math.Max(0, width - 11), height - 11);
         var obsidian = ThemeManager.IsObsidian;
         var instrument = Instrument || obsidian;
         // Obsidian takes priority over the TS styling and uses the instrument-blue panel pieces.
@@ -318,6 +318,17 @@ public sealed class ReceiveFilterDisplay : FrameworkElement
         }
 
         var (start, finish) = PassbandEdges;
+        if (_haveFrame)
+        {
+            StreamGeometry spectrum;
+            if (SpringMotion)
+            {
+                ComputeSpectrumTargets(width, plotTop, baseline, majorExtent, start, finish);
+                spectrum = BuildAreaGeometry(_display, width, baseline);
+            }
+            else spectrum = BuildSpectrumAreaGeometry(width, plotTop, baseline, majorExtent, start, finish);
+            dc.DrawGeometry(SpectrumFill, SpectrumCore, spectrum);
+        }
         double left = X(start);
         double right = X(finish);
         // The passband is skipped when it has no width or lies entirely outside the plot.
