@@ -172,7 +172,7 @@ public sealed class SwrPlot : FrameworkElement
             var lv = Text($"{p.Swr:0.00}", dpi, PointLabel, 9);
             // The label is centred on its point but kept inside the plot, so labels near the edges
             // shift inward instead of being clipped.
-            double lx = Math.Clamp(px - lv.Width / 2, left + 1, rt - lv.Width - 1);
+            double lx = Math.Clamp(px - lv.Width / 2, left + 1, Math.Max(left + 1, rt - lv.Width - 1));
             // Points are in frequency order, so comparing with the previous label's right edge is
             // enough to avoid overlap; a collision skips the later label, not the earlier.
             if (lx < lastLabelRight + 4) continue;
@@ -203,7 +203,7 @@ public sealed class SwrPlot : FrameworkElement
             var t = Text($"{hz / 1e6:0.000}", dpi, AxisLabel);
             // Same clamping and skip rule as the point labels, with a 6 px gap between axis
             // labels.
-            double tx = Math.Clamp(x - t.Width / 2, left, rt - t.Width);
+            double tx = Math.Clamp(x - t.Width / 2, left, Math.Max(left, rt - t.Width));
             if (tx < lastRight + 6) continue;
             dc.DrawText(t, new Point(tx, rb + 4));
             lastRight = tx + t.Width;
