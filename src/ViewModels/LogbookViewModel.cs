@@ -1080,6 +1080,7 @@ public sealed class LogbookViewModel : INotifyPropertyChanged
             // Snapshots of the entries and settings are taken on the UI thread, because the
             // collection must not be read from the worker thread.
             var existing = Entries.ToList();
+            var store = _store;
             var home = _settings.MyLocation;
             var homeCall = _settings.MyCall;
             var (entries, skipped, unreadable) = await Task.Run(() =>
@@ -1116,8 +1117,15 @@ public sealed class LogbookViewModel : INotifyPropertyChanged
                 return;
             }
 
+            if (!ReferenceEquals(store, _store) || !_ready)
+            {
+                Status = "Import cancelled: the logbook changed while reading";
+                return;
+            }
             // The merged list is written sorted newest first, the same order used everywhere else.
-            var combined = existing.Concat(entries).OrderByDescending(q => q.Utc).ToList();
+            var current = new HashSet<string>(Entries.Select(LogStore.DuplicateKey));
+            var combined = Entries.Concat(entries.Where(q => !current.Contains(LogStore.DuplicateKey(q))))
+                .OrderByDescending(q => q.Utc).ToList();
             if (!Write(combined))
                 return;
             Selected = null;
