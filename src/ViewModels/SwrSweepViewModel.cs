@@ -248,6 +248,11 @@ public sealed class SwrSweepViewModel : INotifyPropertyChanged
     private async Task StartAsync()
     {
         if (IsRunning) return;
+        if ((StopHz - StartHz) / StepHz + 1 > MaximumPoints)
+        {
+            Status = $"That is more than {MaximumPoints} steps. Widen the step size or narrow the range.";
+            return;
+        }
         // A mock connection is refused as well, since a sweep needs real readings.
         if (!_radio.State.Connected || _radio.State.Mock)
         {
