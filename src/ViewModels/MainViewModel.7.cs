@@ -842,11 +842,11 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
     }
 
     /// <summary>
-    /// Receive audio is captured whenever connected with local audio; it is muted locally only when
-    /// the operator listens on the radio itself.
+    /// Receive audio is captured whenever connected with local audio; it plays on the PC only when
+    /// the operator is not listening on the radio itself.
     /// </summary>
-    internal static (bool CaptureRx, bool RxMuted) PlanRxAudioRoute(
+    internal static (bool CaptureRx, bool PcPlayback) PlanRxAudioRoute(
         bool connected, bool supportsLocalAudio, bool listenOnRadio) => (
         CaptureRx: connected && supportsLocalAudio,
-        RxMuted: connected && supportsLocalAudio && listenOnRadio == false);
+        PcPlayback: connected && supportsLocalAudio && listenOnRadio == false);
 }
