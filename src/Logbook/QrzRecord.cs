@@ -1,8 +1,8 @@
 namespace FT710Remote.Logbook;
 
 /// <summary>
-/// One callsign's data as returned by the QRZ.com XML API and plotted on the map
-/// (tracker 0031). Carries the bio fields too - their visibility is QRZ's to
+/// One callsign's data as returned by the QRZ.com XML API and plotted on the map.
+/// Carries the bio fields too - their visibility is QRZ's to
 /// decide, not this app's, and a bare licence-class user still gets them.
 /// </summary>
 /// <param name="Call">The callsign asked for (upper-cased).</param>
@@ -14,7 +14,7 @@ namespace FT710Remote.Logbook;
 /// <param name="Grid">
 /// Maidenhead locator, or null when the session carries no grid data at all (QRZ's
 /// v1.34 <c>PrivacyGuard</c> drops the <c>geoloc</c>/<c>grid</c> tags without a bio
-/// claim - tracker 0037). Locator <i>existence</i> needs no claim; only its
+/// claim). Locator <i>existence</i> needs no claim; only its
 /// <i>precision</i> is gated - see <see cref="QrzService"/>'s grid cap. 4-, 6-, 8-
 /// and 10-character forms are all possible, so the map's short-locator warning still
 /// works on whatever 8-character cap QRZ applied.
@@ -27,7 +27,7 @@ namespace FT710Remote.Logbook;
 /// <param name="FetchedUtc">When it was fetched, for the cache age display.</param>
 /// <param name="Approximate">
 /// True when the locator (and so the dot) was invented from the coordinates a weaker
-/// session returned - see <see cref="QrzService"/>'s privilege model (tracker 0037).
+/// session returned - see <see cref="QrzService"/>'s privilege model.
 /// <see cref="Grid"/>/<see cref="Location"/> give the dot, so the coordinates stay
 /// QRZ's own, unrounded, for a direction calculation to use.
 /// </param>
@@ -39,9 +39,8 @@ namespace FT710Remote.Logbook;
 /// </param>
 /// <param name="LocationSource">
 /// Where the plotted <see cref="Grid"/>/<see cref="Location"/> came from, when it
-/// didn't come from QRZ at all: <c>"locator"</c> (the station's own grid square - the
-/// tracker 0037 step-4 fallback) or <c>"country"</c> (its DXCC entity's capital - the
-/// step-5 tail), or null when <see cref="Grid"/>/<see cref="Location"/> are exactly what
+/// didn't come from QRZ at all: <c>"locator"</c> (the station's own grid square) or
+/// <c>"country"</c> (its DXCC entity's capital), or null when <see cref="Grid"/>/<see cref="Location"/> are exactly what
 /// QRZ returned (including QRZ's own <i>approximate</i> answer, which is how far a
 /// key's privileges actually go). QRZ's address data of record often names an office,
 /// manager or club address somewhere unrelated to the station (a German reflector
