@@ -523,9 +523,9 @@ internal sealed class MeterPalette
                 : (1f, 0.19f, 0.19f),
             GpuNeedle = matrix ? (grey ? ToGpu(GreyAccent) : (0.17f, 0.94f, 0.49f)) : (1f, 0.19f, 0.19f),
             GpuArcAccent = matrix ? (grey ? ToGpu(GreyAccent) : (0.17f, 0.94f, 0.49f)) : (0.1f, 0.68f, 0.94f),
-            GpuCritical = matrix ? (grey ? ToGpu(Grey(Color.FromRgb(0x4B, 0xF3, 0xA4))) : (0.29f, 0.95f, 0.64f)) : (1f, 0.125f, 0.125f),
-            GpuWarning = matrix ? (grey ? ToGpu(Grey(Color.FromRgb(0x4B, 0xF3, 0xA4))) : (0.29f, 0.95f, 0.64f)) : (0.88f, 0.65f, 0.25f),
-            GpuHot = matrix ? (grey ? ToGpu(Grey(Color.FromRgb(0x4B, 0xF3, 0xA4))) : (0.29f, 0.95f, 0.64f)) : (1f, 0.34f, 0.2f),
+            GpuCritical = matrix ? (grey ? ToGpu(GreyHotInk.AccentColor) : (0.29f, 0.95f, 0.64f)) : (1f, 0.125f, 0.125f),
+            GpuWarning = matrix ? (grey ? ToGpu(GreyHotInk.AccentColor) : (0.29f, 0.95f, 0.64f)) : (0.88f, 0.65f, 0.25f),
+            GpuHot = matrix ? (grey ? ToGpu(GreyHotInk.AccentColor) : (0.29f, 0.95f, 0.64f)) : (1f, 0.34f, 0.2f),
         };
     }
 
