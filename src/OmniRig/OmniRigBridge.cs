@@ -419,9 +419,8 @@ internal sealed class OmniRigBridge : IDisposable
     {
         _stop = true;
         _wake.Set();
-        // Join is bounded at two seconds. _wake is disposed even if the thread has not exited by
-        // then.
-        _thread.Join(2000);
-        _wake.Dispose();
+        // Join is bounded at two seconds. A thread still busy then waits on _wake once more, so
+        // _wake is disposed only after the thread has exited.
+        if (_thread.Join(2000)) _wake.Dispose();
     }
 }

@@ -1,6 +1,8 @@
 using FT710Remote.Cat;
 using FT710Remote.OmniRig;
 using FT710Remote.Radio;
+using System.Net;
+using System.Net.Sockets;
 
 namespace FT710Remote.Tests.Cat;
 
@@ -44,5 +46,27 @@ public class OmniRigBridgeTests
         radio.SetSplit(true);
         Assert.True(SpinWait.SpinUntil(() => (rig.Vfo, rig.Split) == (RigParam.VfoBA, RigParam.SplitOn), 5000), $"{rig.Vfo} {rig.Split}");
         radio.Disconnect();
+    }
+
+    [Fact]
+    public void ClosingDuringACustomCommandThatGetsNoReplyLeavesTheProgramRunning()
+    {
+        // A CAT port that accepts and never answers: the custom command waits its second, then a poll.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var bridge = new OmniRigBridge(((IPEndPoint)silent.LocalEndpoint).Port);
+        using var socket = silent.AcceptSocket();
+        byte[]? reply = null;
+        bridge.SendCustom("XX;"u8.ToArray(), 5, ";", (_, r) => reply = r);
+        var seen = new byte[256];
+        var text = "";
+        while (!text.Contains("XX;")) text += System.Text.Encoding.ASCII.GetString(seen, 0, socket.Receive(seen));
+
+        bridge.Dispose();
+        // The worker is still busy past the two seconds that Dispose waits, and then ends.
+        Assert.True(SpinWait.SpinUntil(() => reply is not null, 3000));
+        Thread.Sleep(1500);
+        Assert.Empty(reply!);
+        silent.Stop();
     }
 }
