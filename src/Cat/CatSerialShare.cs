@@ -124,9 +124,9 @@ public sealed class CatSerialShare : IAsyncDisposable
             _ports.Clear();
         }
 
+        // Cancelling closes each port (see RunPortAsync), which ends a pending read that does not
+        // observe the token; every loop is awaited before the ports are released.
         lifetime?.Cancel();
-        // Every port loop has to finish before its serial port is closed, because the loop still
-        // owns the stream.
         await Task.WhenAll(ports.Select(p => p.Completion)).ConfigureAwait(false);
         foreach (var port in ports)
         {
@@ -140,6 +140,9 @@ public sealed class CatSerialShare : IAsyncDisposable
     {
         var parser = new CatCommandParser(MaxCommandLength);
         var bytes = new byte[256];
+        // A serial read may ignore cancellation (it does on Windows), so StopAsync's cancel closes
+        // the port.
+        using var closeOnStop = token.Register(port.Close);
         try
         {
             var stream = port.Serial.BaseStream;
