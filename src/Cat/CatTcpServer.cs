@@ -154,10 +154,10 @@ public sealed class CatTcpServer : IAsyncDisposable
 
             var id = Interlocked.Increment(ref _nextClientId).ToString();
             var client = new ClientConnection(id, socket, QueueDepth);
-            // Completion is assigned before the client is published in _clients, so StopAsync
-            // never awaits the placeholder completed task for a running client.
-            client.Completion = RunClientAsync(client, token);
+            // The client is published before its task starts, so a client that ends at once still
+            // finds its own entry to remove. StopAsync awaits this loop before it reads Completion.
             _clients[id] = client;
+            client.Completion = RunClientAsync(client, token);
             RaiseStatusChanged();
         }
     }
